@@ -1,0 +1,143 @@
+using System;
+using System.Reflection;
+using System.CodeDom.Compiler;
+using Microsoft.CSharp;
+using System.IO;
+using System.Windows.Forms;
+
+
+namespace Subassembly {
+    class VelnoVelExtrudedCurb
+    {
+        /// <summary>
+        /// Stays null when the proxy library is absent or fails to load, so the public methods then
+        /// fail with a NullReferenceException.
+        /// </summary>
+        private static object _subassemblyProxy = null;
+        private static MethodInfo _DrawMethod = null;
+        private static MethodInfo _GetLogicalNamesMethod = null;
+        private static MethodInfo _GetInputParametersMethod = null;
+        private static MethodInfo _GetOutputParametersMethod = null;
+
+        static VelnoVelExtrudedCurb()
+        {
+            string directoryName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string dllFile = Path.Combine(directoryName, "f2a630bc55024ea794ad5ed099ec3ebe_Proxy.dll");
+            string exeDirectory = Path.GetDirectoryName(Application.ExecutablePath);
+            string dllTemplateFile = Path.Combine(exeDirectory, "ProxyDllTemplate.tpl");
+
+            bool isRecompileNeeded = false;
+            if (!File.Exists(dllFile))
+            {
+                isRecompileNeeded = true;
+            }
+            else if(File.Exists(dllTemplateFile))
+            {
+                DateTime dllWriteTime = File.GetLastWriteTime(dllFile);
+                DateTime dllTemplateWriteTime = File.GetLastWriteTime(dllTemplateFile);
+                // A library older than the template is rebuilt; equal timestamps count as current.
+                if (dllWriteTime < dllTemplateWriteTime)
+                {
+                    isRecompileNeeded = true;
+                }
+            }
+            else
+            {
+                // With an existing library but no template there is nothing to rebuild from, and
+                // this return skips loading, leaving every cached member null.
+                return;
+            }
+            
+            if (isRecompileNeeded) {
+                // Reached when the library is missing, even without a template, so ReadAllText
+                // then throws from the static constructor.
+                string dllTemplateCodes = File.ReadAllText(dllTemplateFile);
+                // These placeholders must match the template text exactly; a mismatch leaves the
+                // token in the source and the compile fails.
+                dllTemplateCodes = dllTemplateCodes.Replace("%SubassemblyClassName_Proxy%", "VelnoVelExtrudedCurb");
+                dllTemplateCodes = dllTemplateCodes.Replace("%XamlFileName_Proxy%", "f2a630bc55024ea794ad5ed099ec3ebe");
+                dllTemplateCodes = dllTemplateCodes.Replace("%Version_Proxy%", "12.0.1055.0");
+
+                var winfromDLL = "System.Windows.Forms.dll";
+                var winCSharpDLL = "Microsoft.CSharp.dll";
+                var systemDLL = "System.dll";
+                string[] assembliesReferenced =new string[]{winfromDLL, winCSharpDLL, systemDLL};
+
+                // Deleting first keeps a failed compile from leaving the outdated library in place
+                // to be loaded.
+                if (File.Exists(dllFile))
+                {
+                    File.Delete(dllFile);
+                }
+                CompileCodes(dllTemplateCodes, assembliesReferenced, dllFile);
+            }
+
+            
+            InitializeMethods(dllFile);
+        }
+
+        static private void InitializeMethods(string dllFile)
+        {
+            // Any load, lookup or construction failure is swallowed, leaving the fields that were
+            // not yet set null.
+            try
+            {
+                Assembly assembly = Assembly.LoadFrom(dllFile);
+                // Passing true makes a missing type throw rather than return null.
+                Type type = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelExtrudedCurb", true);
+               
+                _DrawMethod = type.GetMethod("Draw");
+                _GetLogicalNamesMethod = type.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = type.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
+
+                _subassemblyProxy = Activator.CreateInstance(type);
+            }
+            catch (Exception)
+            {
+                
+            }
+            
+        }
+
+        static private void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
+        {
+            // The third argument asks for debug information alongside the library.
+            CompilerParameters complilerParam = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            complilerParam.GenerateExecutable = false;
+
+            using (CSharpCodeProvider provider = new CSharpCodeProvider())
+            {
+                CompilerResults compilerResults = provider.CompileAssemblyFromSource(complilerParam, new string[] {sourceCodes});
+                if (compilerResults.Errors.HasErrors)
+                {
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+                }
+            }
+        }
+
+
+        #region Public Methods
+        /// <summary>
+        /// Each wrapper forwards to the proxy instance with no arguments and discards any return
+        /// value.
+        /// </summary>
+        public void Draw()
+        {
+            _DrawMethod.Invoke(_subassemblyProxy, null);
+        }
+        public void GetLogicalNames()
+        {
+            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, null);
+        }
+        public void GetOutputParameters()
+        {
+            _GetOutputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+        public void GetInputParameters()
+        {
+            _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+        #endregion Public Methods
+    }
+}

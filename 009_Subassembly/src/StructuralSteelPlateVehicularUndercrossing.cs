@@ -1,0 +1,152 @@
+namespace Subassembly
+{
+    using System;
+    using System.Reflection;
+    using System.Windows.Forms;
+    using System.IO;
+    using System.CodeDom.Compiler;
+    using Microsoft.CSharp;
+
+	/// <summary>
+	/// Forwards calls to a type in a library generated from a template; everything is resolved
+	/// once, in the static constructor, and shared by all instances.
+	/// </summary>
+	internal class StructuralSteelPlateVehicularUndercrossing
+	{ 
+        #region Private static members
+
+        private static object _subassemblyProxy = null;
+
+        private static MethodInfo _DrawMethod = null;
+
+        private static MethodInfo _GetLogicalNamesMethod = null;
+
+        private static MethodInfo _GetInputParametersMethod = null;
+
+        private static MethodInfo _GetOutputParametersMethod = null;
+        #endregion
+
+        // Static constructor used to create proxy on demand
+        static StructuralSteelPlateVehicularUndercrossing()
+        {
+            #region create and compile csharp proxy class dynamically
+            string outputDLLPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "5fcf1a77f1e84801851ffc99881c4603_Proxy.dll");
+            string proxyTemplatePath = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "ProxyDllTemplate.tpl");
+            bool needToRecompile = false;
+            if (!File.Exists(outputDLLPath))
+            {
+                needToRecompile = true;
+            }
+            else
+            {
+                // check if the proxy template file is updated
+                if (File.Exists(proxyTemplatePath))
+                {
+                    DateTime proxyDllCreatedTime = File.GetLastWriteTime(outputDLLPath);
+                    DateTime proxyTemplateDllTime = File.GetLastWriteTime(proxyTemplatePath);
+                    // Rebuilds only when the template was written after the library; equal
+                    // timestamps keep the current library.
+                    if (proxyDllCreatedTime < proxyTemplateDllTime)
+                        needToRecompile = true;
+                }
+                else
+                {
+                    // template file doesn't exist, so simply use the created proxy dll to call method directly
+                    InitializeMethods(outputDLLPath);
+                    // Returning here skips recompiling, so an existing library is used as is
+                    // whenever the template cannot be found.
+                    return;
+                }
+            }
+
+            if (needToRecompile)
+            {
+                // If the library is missing and the template is missing too, this read throws
+                // inside the static constructor, and the type then fails on every later use.
+                string proxyTemplate = File.ReadAllText(proxyTemplatePath);
+                // These placeholder names must match the template text exactly; an unmatched
+                // placeholder is left in the source and will likely break the compile.
+                string proxyClassCodes = proxyTemplate.Replace("%SubassemblyClassName_Proxy%", "StructuralSteelPlateVehicularUndercrossing");
+                proxyClassCodes = proxyClassCodes.Replace("%XamlFileName_Proxy%", "5fcf1a77f1e84801851ffc99881c4603");     // for xaml uri usage
+                proxyClassCodes = proxyClassCodes.Replace("%Version_Proxy%", "10.5.604.0");
+
+                var refs = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
+                // delete the previous output file before compiling
+                if (File.Exists(outputDLLPath))
+                    File.Delete(outputDLLPath);
+                // Compile and then output a dll
+                CompileCodes(proxyClassCodes, refs, outputDLLPath);
+            }
+
+            // load methods by reflection
+            InitializeMethods(outputDLLPath);
+
+            #endregion // end of dynamic proxy class creation
+        }
+
+        private static void InitializeMethods(string dllFile)
+        {
+            try
+            {
+                // LoadFrom locks the file for the process lifetime, so a rebuild in the same
+                // process cannot delete it.
+                Assembly compiledAssembly = Assembly.LoadFrom(dllFile);
+                Type compliledSubassemblyType = compiledAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.StructuralSteelPlateVehicularUndercrossing", true);
+                _DrawMethod = compliledSubassemblyType.GetMethod("Draw");
+                _GetLogicalNamesMethod = compliledSubassemblyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = compliledSubassemblyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = compliledSubassemblyType.GetMethod("GetOutputParameters");
+                // Any failure here leaves the remaining fields null, and the public methods then
+                // throw a NullReferenceException when called.
+                _subassemblyProxy = Activator.CreateInstance(compliledSubassemblyType);
+            } 
+            catch (Exception)
+            {
+                // load failures are ignored
+            }
+        }
+
+        /// <summary>
+        /// A helper function to compile codes into a dll file
+        /// </summary>
+        private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
+        {
+            // The third argument requests an in-memory result, but the output path still makes the
+            // compiler write the library to disk.
+            CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            cp.GenerateExecutable = false;
+
+            using (Microsoft.CSharp.CSharpCodeProvider pc = new CSharpCodeProvider())
+            {
+                CompilerResults cr = pc.CompileAssemblyFromSource(cp, sourceCodes);
+                // Warnings are ignored; only errors stop the build, and their text is added to the
+                // exception message.
+                if (cr.Errors.HasErrors)
+                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+            }
+        }
+        #region public calling methods
+
+		public void Draw()
+        {
+            // Results of the call are discarded; the target is expected to take no arguments.
+            _DrawMethod.Invoke(_subassemblyProxy, null);
+        }
+
+		public void GetLogicalNames()
+        {
+            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, null);
+        }
+
+		public void GetOutputParameters()
+        {
+            _GetOutputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+
+		public void GetInputParameters()
+        {
+            _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+        #endregion // end of public calling methods
+    }
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Resources;
+using System.Windows.Forms;
+using System.CodeDom.Compiler;
+using Microsoft.CSharp;
+
+namespace Subassembly
+{
+    internal class VelnoVelRainGardenV
+    {
+        private static object _subassemblyProxy;
+        private static MethodInfo _DrawMethod;
+        private static MethodInfo _GetLogicalNamesMethod;
+        private static MethodInfo _GetInputParametersMethod;
+        private static MethodInfo _GetOutputParametersMethod;
+
+        static VelnoVelRainGardenV()
+        {
+            _subassemblyProxy = null;
+            _DrawMethod = null;
+            _GetLogicalNamesMethod = null;
+            _GetInputParametersMethod = null;
+            _GetOutputParametersMethod = null;
+
+            // The generated library sits beside this assembly, while the template is looked up
+            // beside the host executable; the two folders can differ.
+            string currentDirPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string filePath2 = Path.Combine(currentDirPath, "e9da9dacb3fa4f63a2258f9db9a1feb3_Proxy.dll");
+
+            string currentPath3 = Path.GetDirectoryName(Application.ExecutablePath);
+            string filePath4 = Path.Combine(currentPath3, "ProxyDllTemplate.tpl");
+
+            bool toCompile = false;
+
+            if (!File.Exists(filePath2))
+                toCompile = true;
+            else
+            {
+                if (File.Exists(filePath4))
+                {
+                    DateTime time1 = File.GetLastWriteTime(filePath2);
+                    DateTime time2 = File.GetLastWriteTime(filePath4);
+                    // Rebuild only when the template was written after the library; equal
+                    // timestamps keep the existing library.
+                    if (time1 < time2)
+                        toCompile = true;
+                }
+                else
+                {
+                    // With a built library present but no template to compare against, this
+                    // returns before InitializeMethods, so every forwarding method is left with
+                    // null MethodInfo fields and throws when called.
+                    return;
+                }
+            }
+
+            if (toCompile)
+            {
+                string sourceCodes = File.ReadAllText(filePath4);
+                sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "VelnoVelRainGardenV");
+                sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "e9da9dacb3fa4f63a2258f9db9a1feb3");
+                sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
+
+                string ss1 = "System.Windows.Forms.dll";
+                string ss2 = "Microsoft.CSharp.dll";
+                string ss3 = "System.dll";
+                string[] assemblyReferenced = { ss1, ss2, ss3 };
+
+                // The old library is removed before compiling so a stale copy cannot be loaded if
+                // the output path is reused.
+                if (File.Exists(filePath2))
+                    File.Delete(filePath2);
+
+                CompileCodes(sourceCodes, assemblyReferenced, filePath2);
+            }
+
+            InitializeMethods(filePath2);
+        }
+
+        private static void InitializeMethods(string dllFile)
+        {
+           // Any load, lookup or construction failure is swallowed here, leaving the cached
+           // members null.
+           try
+           {
+                Assembly ass = Assembly.LoadFrom(dllFile);
+                // The type name is fixed, so the template must declare exactly this namespace and
+                // class after placeholder substitution.
+                Type subassemblyProxyType = ass.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelRainGardenV", throwOnError:true);
+                _DrawMethod = subassemblyProxyType.GetMethod("Draw");
+                 _GetLogicalNamesMethod = subassemblyProxyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = subassemblyProxyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = subassemblyProxyType.GetMethod("GetOutputParameters");
+                _subassemblyProxy = Activator.CreateInstance(subassemblyProxyType);
+           }
+            catch (Exception)
+           {
+           }
+        }
+
+        private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
+        {
+            // The third argument asks the compiler to include debug information.
+            CompilerParameters compilerParameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            compilerParameters.GenerateExecutable = false;
+
+            using (CSharpCodeProvider provider = new CSharpCodeProvider())
+            {
+                CompilerResults results = provider.CompileAssemblyFromSource(compilerParameters, sourceCodes);
+
+                if (results.Errors.HasErrors)
+                {
+                    // Compilation errors escape the static constructor, so the type fails to
+                    // initialise for the rest of the process.
+                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each forwarder passes no arguments, so the matching proxy method must take none.
+        /// </summary>
+        public void Draw()
+        {
+            _DrawMethod.Invoke(_subassemblyProxy, null);
+        }
+
+        public void GetLogicalNames()
+        {
+            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, null);
+        }
+
+        public void GetOutputParameters()
+        {
+            _GetOutputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+
+        public void GetInputParameters()
+        {
+            _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+    }
+}

@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace Subassembly
+{
+    // default namespace is "Autodesk.SubassemblyComposer.CivilRuntime", but it could be changed by the user or according to VisualStudio Project.
+    internal class EvenSlopeDitch
+    {
+        /// <summary>
+        /// All members are static and set once by the static constructor; every instance shares one
+        /// proxy object.
+        /// </summary>
+        private static object _subassemblyProxy = null;
+        private static MethodInfo _DrawMethod = null; 
+        private static MethodInfo _GetLogicalNamesMethod = null; 
+        private static MethodInfo _GetInputParametersMethod = null; 
+        private static MethodInfo _GetOutputParametersMethod = null; 
+
+        static EvenSlopeDitch()
+        {
+            // The proxy DLL is kept beside this assembly, while the template is read from the host
+            // executable's folder.
+            var AssemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            
+            var dllFileName = "7fcf0be58fcc40ef957e63ec5c9c287c_Proxy.dll";
+            var dllFilePath = Path.Combine(AssemblyPath, dllFileName);
+
+            var appPath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+            var templateFile = Path.Combine(appPath, "ProxyDllTemplate.tpl");
+            
+            // compile C# codes into a dll if:
+            // (1) The dll File doesn't exist.
+            // (2) The dll File exists, but the template file is more recent than the dll File.
+            bool regenerated = false;
+            // A missing DLL is rebuilt even when the template is also missing; ReadAllText below
+            // then throws from the static constructor, which surfaces as a
+            // TypeInitializationException on every later use of this type.
+            if (!File.Exists(dllFilePath))
+                regenerated = true;
+            else if (File.Exists(templateFile)) // while couldn't find the proxy template file, that means user want to use the dll directly.
+            {
+                var writeLastTime = File.GetLastWriteTime(dllFilePath);
+                var lastWriteTime = File.GetLastWriteTime(templateFile);
+                // Rebuild only when the template's last-write time is strictly later; equal
+                // timestamps keep the existing DLL.
+                if (writeLastTime < lastWriteTime)
+                    regenerated = true;
+            }
+            else
+            {
+                // With a DLL present but no template, the constructor returns before
+                // InitializeMethods, so the method fields stay null and every public call below
+                // throws NullReferenceException.
+                return;
+            }
+
+            if (regenerated)    // build the dll file
+            {
+                string sourceCodes = File.ReadAllText(templateFile);
+                // CodeTemplate contains %PlaceHolder% need to replace, and then output into c# files.
+                var sourceCodes2 = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "EvenSlopeDitch");
+                // Placeholders are replaced by plain text, so a placeholder missing from the
+                // template simply stays unchanged.
+                sourceCodes2 = sourceCodes2.Replace("%XamlFileName_Proxy%", "7fcf0be58fcc40ef957e63ec5c9c287c");
+                sourceCodes2 = sourceCodes2.Replace("%Version_Proxy%", "17.2.0.0");  
+
+                ///////////////////compile codes into a dll file/////////////////////////////
+
+            var Reference0 = "System.Windows.Forms.dll";
+var Reference1 = "Microsoft.CSharp.dll";
+var Reference2 = "System.dll";
+
+
+            string[] assembliesReferenced = new string[] { Reference0, Reference1, Reference2 };
+
+                // The old DLL is removed before compiling, so a failed compile leaves no DLL and
+                // the next load takes the "missing DLL" branch again.
+                if (File.Exists(dllFilePath))
+                   File.Delete(dllFilePath);
+                CompileCodes(sourceCodes2, assembliesReferenced, dllFilePath);
+            }  
+             
+            // intialize methods
+            InitializeMethods(dllFilePath);
+        }
+
+        private static void InitializeMethods(string dllFile)
+        {
+            try
+            {
+                Assembly asm = Assembly.LoadFrom(dllFile);
+                // The type name is fixed here, independent of the namespace in the template;
+                // passing true makes a missing type throw, which the catch below swallows and
+                // leaves all method fields null.
+                Type _subassemblyProxy_class = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.EvenSlopeDitch",true);
+                _DrawMethod = _subassemblyProxy_class.GetMethod("Draw"); 
+                _GetLogicalNamesMethod = _subassemblyProxy_class.GetMethod("GetLogicalNames"); 
+                _GetInputParametersMethod = _subassemblyProxy_class.GetMethod("GetInputParameters"); 
+                _GetOutputParametersMethod = _subassemblyProxy_class.GetMethod("GetOutputParameters"); 
+                // The instance is created last, so any earlier failure leaves _subassemblyProxy
+                // null as well.
+                _subassemblyProxy = Activator.CreateInstance(_subassemblyProxy_class);    
+ 
+            }
+            catch(Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Compile and build C# code into dll assembly.
+        /// </summary>
+        /// <param name="sourceCodes">csharp source codes</param>
+        /// <param name="assembliesReferenced">assemblies referenced</param>
+        /// <param name="outputDLLPath">Output path of dll assembly</param>
+        private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
+        {
+            // The third argument asks for debug information in the output.
+            var parameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            parameters.GenerateExecutable = false;
+            using (var comp = new Microsoft.CSharp.CSharpCodeProvider())
+            {
+                var compilerResult = comp.CompileAssemblyFromSource(parameters, sourceCodes); 
+                if (compilerResult.Errors.HasErrors)
+                {
+                    // HasErrors ignores warnings, so a build with warnings only still succeeds.
+                    throw new ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+                }
+            }
+        }
+ 
+        
+        /// <summary>
+        /// <para type="description">Implementation method of Draw in XAML</para>
+        /// </summary>
+        public void Draw() 
+        {
+            
+            // Call Draw method of proxy class
+            _DrawMethod.Invoke(_subassemblyProxy, null);
+        }
+        
+
+        /// <summary>
+        /// <para type="description">Implementation method of GetLogicalNames in XAML</para>
+        /// </summary>
+        public void GetLogicalNames() 
+        {
+            
+            // Call GetLogicalNames method of proxy class
+            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, null);
+        }
+        
+
+        /// <summary>
+        /// <para type="description">Implementation method of GetOutputParameters in XAML</para>
+        /// </summary>
+        public void GetOutputParameters() 
+        {
+            
+            // Call GetOutputParameters method of proxy class
+            _GetOutputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+        
+
+        /// <summary>
+        /// <para type="description">Implementation method of GetInputParameters in XAML</para>
+        /// </summary>
+        public void GetInputParameters() 
+        {
+            
+            // Call GetInputParameters method of proxy class
+            _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
+        }
+        
+        
+    }
+}
