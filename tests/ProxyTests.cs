@@ -76,7 +76,7 @@ namespace Subassembly.Tests
         [Fact]
         public void EachSubassemblyAnswersThroughItsOwnProxyLibrary()
         {
-            AssertAnswers(Run(AllNames), AllNames);
+            AssertAnswers(Run(AllNames), "", AllNames);
 
             foreach (string[] subassembly in Subassemblies)
                 Assert.True(File.Exists(ProxyLibrary(subassembly[0])), subassembly[0]);
@@ -90,7 +90,7 @@ namespace Subassembly.Tests
             foreach (string name in AllNames)
                 File.SetLastWriteTime(ProxyLibrary(name), Past);
 
-            AssertAnswers(Run(AllNames), AllNames);
+            AssertAnswers(Run(AllNames), "", AllNames);
 
             foreach (string name in AllNames)
                 Assert.Equal(Past, File.GetLastWriteTime(ProxyLibrary(name)));
@@ -104,7 +104,7 @@ namespace Subassembly.Tests
                 File.SetLastWriteTime(ProxyLibrary(name), Past);
             File.WriteAllText(_template, File.ReadAllText(_template).Replace(".xaml ", ".xaml rebuilt "));
 
-            AssertAnswers(Run(AllNames), AllNames, "rebuilt ");
+            AssertAnswers(Run(AllNames), "rebuilt ", AllNames);
         }
 
         [Theory]
@@ -122,7 +122,7 @@ namespace Subassembly.Tests
             Assert.False(File.Exists(ProxyLibrary(name)));
 
             File.WriteAllText(_template, template);
-            AssertAnswers(Run(name), name);
+            AssertAnswers(Run(name), "", name);
         }
 
         [Theory]
@@ -146,7 +146,7 @@ namespace Subassembly.Tests
             Run(name);
             File.Delete(_template);
 
-            AssertAnswers(Run(name), name);
+            AssertAnswers(Run(name), "", name);
         }
 
         private string ProxyLibrary(string name)
@@ -154,12 +154,7 @@ namespace Subassembly.Tests
             return Path.Combine(_library, Subassemblies.Single(s => s[0] == name)[1] + "_Proxy.dll");
         }
 
-        private static void AssertAnswers((int ExitCode, string Output) run, params string[] names)
-        {
-            AssertAnswers(run, names, "");
-        }
-
-        private static void AssertAnswers((int ExitCode, string Output) run, string[] names, string marker)
+        private static void AssertAnswers((int ExitCode, string Output) run, string marker, params string[] names)
         {
             var expected = names
                 .Select(name => Subassemblies.Single(s => s[0] == name))
