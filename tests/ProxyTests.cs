@@ -137,16 +137,13 @@ namespace Subassembly.Tests
             Assert.Contains("The type initializer for 'Subassembly." + name + "' threw an exception", run.Output);
         }
 
-        [Theory]
-        [InlineData("GabionWall")]
-        [InlineData("OverlayCrownPaveNoCurb")]
-        [InlineData("StructuralSteelPlateVehicularUndercrossing")]
-        public void WithoutTemplateExistingProxyLibraryIsUsed(string name)
+        [Fact]
+        public void WithoutTemplateExistingProxyLibraryIsUsed()
         {
-            Run(name);
+            Run(AllNames);
             File.Delete(_template);
 
-            AssertAnswers(Run(name), "", name);
+            AssertAnswers(Run(AllNames), "", AllNames);
         }
 
         private string ProxyLibrary(string name)

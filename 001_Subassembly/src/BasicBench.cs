@@ -38,9 +38,8 @@ namespace Subassembly
             }
             else
             {
-                // With a DLL present but no template, the constructor returns before
-                // InitializeMethods, so the fields stay null and every public method then throws
-                // on Invoke.
+                // With a DLL present but no template, the existing DLL is loaded as it is.
+                InitializeMethods(dllPath);
                 return;
             }
 

@@ -62,7 +62,8 @@ namespace Subassembly
             }
             else
             {
-               //ProxyDllTemplate.tpl does not exist, return directly
+               //ProxyDllTemplate.tpl does not exist, load the existing dll and return
+               InitializeMethods(proxyPath);
                return;
             }
                 

@@ -32,7 +32,7 @@ namespace Subassembly
             bool needCompile = false;
 
             // A missing library is always rebuilt; with the library present but no template, the
-            // constructor returns before loading anything, leaving every method field null.
+            // library is loaded as it is.
             if(!File.Exists(proxyDLLPath))
                 needCompile = true;
 
@@ -46,7 +46,10 @@ namespace Subassembly
                     needCompile = true;    
             }
             else
-                return;    
+            {
+                InitializeMethods(proxyDLLPath);
+                return;
+            }
             
             if (needCompile)
             {

@@ -68,6 +68,7 @@ internal class DalnoTecCurbs
       }
       else if (!System.IO.File.Exists(proxyClassTemplatePath))
       {
+        InitializeMethods(dllFile);
         return;
       }
       else

@@ -42,8 +42,8 @@ namespace Subassembly
 	            else
 	            {
 	                // The helper library exists but the template is missing, so nothing can be
-	                // rebuilt or checked; returning here leaves every method handle null, and Draw
-	                // and the other calls then fail.
+	                // rebuilt or checked; the existing library is loaded as it is.
+	                InitializeMethods(dllFile);
 	                return;
 	            }
 	        }

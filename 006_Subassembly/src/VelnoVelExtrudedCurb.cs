@@ -43,8 +43,9 @@ namespace Subassembly {
             }
             else
             {
-                // With an existing library but no template there is nothing to rebuild from, and
-                // this return skips loading, leaving every cached member null.
+                // With an existing library but no template there is nothing to rebuild from, so
+                // the existing library is loaded as it is.
+                InitializeMethods(dllFile);
                 return;
             }
             

@@ -51,6 +51,7 @@ namespace Subassembly
                                 }
                                 else
                                 {
+                                        InitializeMethods(pathToCreatedDLL);
                                         return;
                                 }
                         }

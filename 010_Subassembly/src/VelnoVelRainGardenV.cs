@@ -51,9 +51,9 @@ namespace Subassembly
                 }
                 else
                 {
-                    // With a built library present but no template to compare against, this
-                    // returns before InitializeMethods, so every forwarding method is left with
-                    // null MethodInfo fields and throws when called.
+                    // With a built library present but no template to compare against, the
+                    // existing library is loaded as it is.
+                    InitializeMethods(filePath2);
                     return;
                 }
             }

@@ -26,8 +26,7 @@ namespace Subassembly
 				bConstructProxyDll = true;
 			else
 			{
-				// Without the template an existing proxy DLL is not rebuilt or loaded; the
-				// constructor returns early and every forwarding method is left with null fields.
+				// Without the template an existing proxy DLL is not rebuilt but loaded as it is.
 				if (File.Exists(srcFile))
 				{
 					DateTime modifyDateProxyDll = File.GetLastWriteTime(proxyClassDll);
@@ -37,7 +36,10 @@ namespace Subassembly
 						bConstructProxyDll = true;
 				}
 				else
+				{
+					InitializeMethods(proxyClassDll);
 					return;
+				}
 			}
 			if (bConstructProxyDll)
 			{

@@ -24,9 +24,8 @@ namespace Subassembly
 			string strProxyDllTemplate = Path.Combine(executablePath, "ProxyDllTemplate.tpl");
 	
 			bool shouldRecompile = false;
-			// If the library exists but the template is missing, the constructor returns without
-			// loading anything, so every proxy field stays null and each forwarding method will
-			// throw on call.
+			// If the library exists but the template is missing, the existing library is loaded as
+			// it is.
 			if( !File.Exists(strLibraryFilePath) )
 				shouldRecompile = true;
 			else if( File.Exists(strProxyDllTemplate) )
@@ -39,7 +38,10 @@ namespace Subassembly
 					shouldRecompile = true;
 			}
 			else
+			{
+				InitializeMethods(strLibraryFilePath);
 				return;
+			}
 	
 			if( shouldRecompile )
 			{

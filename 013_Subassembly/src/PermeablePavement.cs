@@ -35,8 +35,10 @@ internal class PermeablePavement {
   if (dllTime < templateTime)
   isNeedCompile = true;
   }
-  else
+  else {
+  InitializeMethods(targetDLL);
   return; //we can not re-compile dll, so bypass it.
+  }
 
   if (isNeedCompile) {
   string sourceCodes = System.IO.File.ReadAllText(proxyTemplateFile);

@@ -31,8 +31,7 @@ namespace Subassembly
 			// compile this subassembly proxy dll if it does not exist, or the template file is newer than the compiled one.
 			bool bNeedCompile = false;
 			// With no library and no template the template read throws; with a library but no
-			// template the constructor returns before loading, so every forwarding call then fails
-			// on a null method.
+			// template the existing library is loaded as it is.
 			if (!File.Exists(proxyDllFile))
 				bNeedCompile = true;
 			else if (File.Exists(proxyCodeTemplateFile))
@@ -45,7 +44,10 @@ namespace Subassembly
 					bNeedCompile = true;
 			}
 			else
+			{
+				InitializeMethods(proxyDllFile);
 				return;
+			}
 
 			if (bNeedCompile)
 			{

@@ -49,9 +49,8 @@ namespace Subassembly
             }
             else
             {
-                // With a DLL present but no template, the constructor returns before
-                // InitializeMethods, so the method fields stay null and every public call below
-                // throws NullReferenceException.
+                // With a DLL present but no template, the existing DLL is loaded as it is.
+                InitializeMethods(dllFilePath);
                 return;
             }
 

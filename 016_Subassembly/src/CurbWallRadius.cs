@@ -70,9 +70,9 @@ namespace Subassembly
             }
             else
             {
-                // With no proxy DLL present there is nothing to rebuild from, so the static
-                // constructor stops here and the cached method fields stay null; every later Draw
-                // or Get call will then fail on a null MethodInfo.
+                // With no template present there is nothing to rebuild from, so the existing
+                // proxy DLL is loaded as it is.
+                InitializeMethods(dllFile);
                 return;
             }
 

@@ -39,14 +39,16 @@ namespace Subassembly
                 DateTime dllFileWriteTime = File.GetLastWriteTime(dllFile);
                 DateTime templateFileWriteTime = File.GetLastWriteTime(templateFile);
                 // Rebuild only when the template was written more recently than the library, so an
-                // older or equal library timestamp keeps the existing build. Because the check
-                // above requires the library to exist, a missing template with a present library
-                // returns before loading, leaving every member null.
+                // older or equal library timestamp keeps the existing build. A missing template
+                // with a present library loads the library as it is.
                 if (dllFileWriteTime < templateFileWriteTime)
                     needCompile = true;
             }
             else
+            {
+                InitializeMethods(dllFile);
                 return;
+            }
 
             // compile if need
             if (needCompile)

@@ -39,7 +39,11 @@ namespace Subassembly
                     // strictly older one is rebuilt.
                     if (dllWriteTime < templateFileWriteTime) needToCreateProxyDLL = true;
                 }
-                else return;
+                else
+                {
+                    InitializeMethods(dllFile);
+                    return;
+                }
             }
 
             if (needToCreateProxyDLL)

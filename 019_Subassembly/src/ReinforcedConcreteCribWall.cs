@@ -38,7 +38,10 @@ namespace Subassembly
                     bNeedBuildDll = true;
             }
             else
+            {
+                InitializeMethods(dllPath);
                 return; // If the template does not exist, we can't do anything on building a newer one.
+            }
 
             // Reaching here means the template exists: a missing DLL with no template leads to
             // ReadAllText throwing, and that exception escapes the static constructor, so every

@@ -14,7 +14,7 @@ namespace Subassembly {
         /// <summary>
         /// Runs once per AppDomain before first use. Rebuilds the library when it is absent, or
         /// when the template is newer than it; if the library exists but the template does not,
-        /// returns early without loading, leaving every delegate null.
+        /// loads the library as it is.
         /// </summary>
         static BasicBenchWithOverExcavation() {
             // Create the proxy dll if not existing or it must be updated
@@ -37,8 +37,10 @@ namespace Subassembly {
                     if (dllTimeStamp < tplTimeStamp)
                         recreateProxyDll = true;
                 }
-                else
+                else {
+                    InitializeMethods(expectedDllFile);
                     return;
+                }
             }
 
             // recreate the Proxy dll

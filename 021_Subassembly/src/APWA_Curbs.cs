@@ -49,9 +49,8 @@ namespace Subassembly
 				}
 				else
 				{
-					// Without a template an existing DLL is neither rebuilt nor loaded, so every
-					// reflected method stays null and each forwarding call throws
-					// NullReferenceException.
+					// Without a template an existing DLL is not rebuilt but loaded as it is.
+					InitializeMethods(dllFilePath);
 					return;
 				}
 			}

@@ -39,8 +39,7 @@ namespace Subassembly
               needCompiling = true;
           else
           {
-              // If the dll exists but the template does not, the constructor returns before
-              // loading anything, so the method infos stay null and every public call would throw.
+              // If the dll exists but the template does not, the dll is loaded as it is.
               if(File.Exists(templateFile))
               {
                   DateTime proxyDllFileModifiedDate = File.GetLastWriteTime(proxyDllFile);
@@ -50,7 +49,10 @@ namespace Subassembly
                       needCompiling = true;
               }
               else
-                  return;//We don't have a template. So just directly return
+              {
+                  InitializeMethods(proxyDllFile);
+                  return;//We don't have a template. So just load the dll and return
+              }
           } 
 
           if(needCompiling)

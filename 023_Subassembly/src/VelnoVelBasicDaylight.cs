@@ -33,7 +33,7 @@ namespace Subassembly
                     // Equal timestamps keep the existing file.
                     if (dateTimeOfProxyDLL < dateTimeOfTemplateCSharpCodesFile) { proxyDLLshouldBeRebuilt = true; }
                 }
-                else { return; }
+                else { InitializeMethods(proxyDLLPathName); return; }
             }
             if (proxyDLLshouldBeRebuilt)
             {

@@ -39,8 +39,9 @@ namespace Subassembly
             }
             else
             {
-                // Neither the library nor the template exists, so nothing can be built; methods
-                // stay null and later forwarding calls fail.
+                // The library exists but the template does not, so nothing can be rebuilt; the
+                // library is loaded as it is.
+                InitializeMethods(dllFile);
                 return;
             }
 

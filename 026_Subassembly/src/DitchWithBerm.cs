@@ -53,8 +53,8 @@ namespace Subassembly
             }
             else
             {
-                // When the proxy DLL exists but the template does not, the constructor returns
-                // here without loading it, so every method handle stays null.
+                // When the proxy DLL exists but the template does not, it is loaded as it is.
+                InitializeMethods(dllFile);
                 return;
             }
 

@@ -37,8 +37,7 @@ namespace Subassembly
 
             bool ToGenerate = false;
             // Regenerate when the proxy DLL is missing, or when the template was written after the
-            // DLL. If the DLL exists but the template does not, return early: the methods stay
-            // null and every call below throws.
+            // DLL. If the DLL exists but the template does not, it is loaded as it is.
             if (!System.IO.File.Exists(outputDllFileName)) ToGenerate = true; 
             else if (System.IO.File.Exists(sourceCodeTemplatePath))
             {
@@ -47,7 +46,11 @@ namespace Subassembly
                 // A strictly older DLL triggers a rebuild; equal timestamps keep the existing DLL.
                 if (compiledDataTime < templateLastWriteTime) ToGenerate = true;
             }
-            else return;
+            else
+            {
+                InitializeMethods(outputDllFileName);
+                return;
+            }
 
             if (ToGenerate)
             {

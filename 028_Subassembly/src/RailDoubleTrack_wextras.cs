@@ -39,9 +39,9 @@ namespace Subassembly
             }
             else
             {
-                // With a proxy DLL present but no template to compare against, the constructor
-                // returns before loading, so every method field stays null and each public call
-                // fails on Invoke.
+                // With a proxy DLL present but no template to compare against, the existing DLL
+                // is loaded as it is.
+                InitializeMethods(subassemblyProxyDLL);
                 return;
             }
 

@@ -32,10 +32,12 @@ namespace Subassembly
 			}
 			else
 			{
-				// With a proxy present but no template, the existing proxy is not loaded and every
-				// forwarding method later sees null fields.
+				// With a proxy present but no template, the existing proxy is loaded as it is.
 				if (!File.Exists(templatePath))
+				{
+					InitializeMethods(proxyDllPath);
 					return;
+				}
 
 				var proxyTime = File.GetLastWriteTime(proxyDllPath);
 				var templateTime = File.GetLastWriteTime(templatePath);
