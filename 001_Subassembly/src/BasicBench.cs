@@ -72,11 +72,10 @@ namespace Subassembly
         {
             try
             {
-                // Any load, lookup or construction error is swallowed and leaves the remaining
-                // fields null.
+                // Any load, lookup or construction error is thrown again with the DLL's path, out
+                // of the static constructor.
                 Assembly clsass = Assembly.LoadFrom(dllFile);
-                // The type name passed as true makes GetType throw instead of returning null,
-                // which the catch then absorbs.
+                // The type name passed as true makes GetType throw instead of returning null.
                 Type clsType = clsass.GetType(@"Autodesk.SubassemblyComposer.CivilRuntime.BasicBench", true);
 
                 _DrawMethod = clsType.GetMethod(@"Draw");
@@ -86,8 +85,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(clsType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -93,14 +93,12 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction error is swallowed here. The fields set before the
-            // failure keep their values and the rest stay null, so a later Invoke on a null field
-            // throws instead.
+            // Any load, lookup or construction error is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
-                // Passing true makes a missing type throw into the catch below rather than
-                // returning null.
+                // Passing true makes a missing type throw rather than returning null.
                 Type clsProxy = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.InfiltrationTrench", true);//real subassamby class name with all namesapce
 
                 _DrawMethod = clsProxy.GetMethod("Draw");
@@ -111,8 +109,9 @@ namespace Subassembly
                 // succeeded.
                 _subassemblyProxy = Activator.CreateInstance(clsProxy);//will create subassembly instance
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }         
         }
 

@@ -82,8 +82,8 @@ namespace Subassembly
 
         static void InitializeMethods(string dllFile)
         {
-            // Any load or lookup failure is swallowed, so later calls find null fields and fail
-            // only when invoked.
+            // Any load or lookup failure is thrown again with the DLL's path, out of the static
+            // constructor.
             try
             {
                 Assembly asm = Assembly.LoadFrom(dllFile);
@@ -95,8 +95,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = type.GetMethod("GetOutputParameters"); 
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -125,9 +125,9 @@ internal class DalnoTecCurbs
     /// <param name="dllFile">The file include the output subassembly definition</param>
     private static void InitializeMethods(string dllFile)
     {
-      // Any load failure is caught here, which leaves the method fields null. GetMethod returns
-      // null for a missing name and throws AmbiguousMatchException for an overloaded one, and that
-      // exception is also absorbed here.
+      // Any load failure is thrown again with the DLL's path. GetMethod returns null for a
+      // missing name and throws AmbiguousMatchException for an overloaded one, and that exception
+      // is thrown again the same way.
       try
       {
         //
@@ -153,11 +153,9 @@ internal class DalnoTecCurbs
         //
         _subassemblyProxy = System.Activator.CreateInstance(subassemblyType);
       }
-      catch (System.Exception)
+      catch (System.Exception e)
       {
-        // 
-        // 18: if exception happens, just skip it  and then the caller would get a exception of memeber null point.
-        //
+        throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
       }
     }
 
@@ -197,9 +195,7 @@ internal class DalnoTecCurbs
     /// </summary>
     public void Draw()
     {
-      // The call passes no arguments, so Draw in the generated type must take no parameters. If
-      // initialization did not complete, the field is null and this line throws
-      // NullReferenceException.
+      // The call passes no arguments, so Draw in the generated type must take no parameters.
       _DrawMethod.Invoke(_subassemblyProxy, null);
     }
 

@@ -75,8 +75,7 @@ namespace Subassembly
 	        try
 	        {
 		        Assembly SubassemblyAssembly = Assembly.LoadFrom(dllFile);
-		        // Passing true makes a missing type throw, which the catch below turns into unset
-		        // handles.
+		        // Passing true makes a missing type throw rather than return null.
 		        Type SubassemblyType = SubassemblyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime." + "VegetatedFilterStrip", true);
 		        _DrawMethod = SubassemblyType.GetMethod("Draw");
 		        _GetLogicalNamesMethod = SubassemblyType.GetMethod("GetLogicalNames");
@@ -84,8 +83,9 @@ namespace Subassembly
 		        _GetOutputParametersMethod = SubassemblyType.GetMethod("GetOutputParameters");
 		        _subassemblyProxy = Activator.CreateInstance(SubassemblyType);
 	        }
-	        catch (Exception)
+	        catch (Exception e)
 	        {
+	        	throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
 	        }
         }
 

@@ -10,8 +10,8 @@ namespace Subassembly {
     class VelnoVelExtrudedCurb
     {
         /// <summary>
-        /// Stays null when the proxy library is absent or fails to load, so the public methods then
-        /// fail with a NullReferenceException.
+        /// Set once the proxy library is loaded; a library that fails to load fails the static
+        /// constructor instead.
         /// </summary>
         private static object _subassemblyProxy = null;
         private static MethodInfo _DrawMethod = null;
@@ -79,8 +79,8 @@ namespace Subassembly {
 
         static private void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving the fields that were
-            // not yet set null.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -94,9 +94,9 @@ namespace Subassembly {
 
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
             
         }

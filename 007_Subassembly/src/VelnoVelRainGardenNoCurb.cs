@@ -105,8 +105,9 @@ namespace Subassembly
                                 // this wrapper.
                                 _subassemblyProxy = Activator.CreateInstance(t);
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
                         }
                 }
 

@@ -73,12 +73,12 @@ namespace Subassembly
 
     private static void InitializeMethods(string dllFile)
     {
-      // Any load or lookup failure is swallowed, leaving the method fields or the proxy instance
-      // null, so later calls fail at Invoke rather than here.
+      // Any load or lookup failure is thrown again with the DLL's path, so the static
+      // constructor fails here rather than later calls at Invoke.
       try
       {
         Assembly loDllAssembly = Assembly.LoadFrom(dllFile);
-        // Passing true makes a missing type throw, which the catch below absorbs.
+        // Passing true makes a missing type throw rather than return null.
         Type loClassType = loDllAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.OverlayCrownPaveNoCurb", true);
 
         _DrawMethod = loClassType.GetMethod("Draw");
@@ -88,8 +88,9 @@ namespace Subassembly
  
         _subassemblyProxy = Activator.CreateInstance(loClassType);
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
       }
     }
 

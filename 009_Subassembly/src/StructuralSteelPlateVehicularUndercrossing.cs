@@ -96,13 +96,13 @@ namespace Subassembly
                 _GetLogicalNamesMethod = compliledSubassemblyType.GetMethod("GetLogicalNames");
                 _GetInputParametersMethod = compliledSubassemblyType.GetMethod("GetInputParameters");
                 _GetOutputParametersMethod = compliledSubassemblyType.GetMethod("GetOutputParameters");
-                // Any failure here leaves the remaining fields null, and the public methods then
-                // throw a NullReferenceException when called.
+                // Any failure here is thrown again with the DLL's path, out of the static
+                // constructor.
                 _subassemblyProxy = Activator.CreateInstance(compliledSubassemblyType);
             } 
-            catch (Exception)
+            catch (Exception e)
             {
-                // load failures are ignored
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -83,8 +83,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-           // Any load, lookup or construction failure is swallowed here, leaving the cached
-           // members null.
+           // Any load, lookup or construction failure is thrown again with the DLL's path, out
+           // of the static constructor.
            try
            {
                 Assembly ass = Assembly.LoadFrom(dllFile);
@@ -97,8 +97,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = subassemblyProxyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(subassemblyProxyType);
            }
-            catch (Exception)
+            catch (Exception e)
            {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
            }
         }
 

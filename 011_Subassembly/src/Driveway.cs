@@ -68,12 +68,12 @@ namespace Subassembly
 
 		private static void InitializeMethods(String dllFile)
 		{
-			// Any load or reflection failure is swallowed, leaving the fields null, so later Draw
-			// or Get calls fail on a null method rather than here.
+			// Any load or reflection failure is thrown again with the DLL's path, so the static
+			// constructor fails here rather than later Draw or Get calls.
 			try
 			{
 				Assembly assem = Assembly.LoadFrom(dllFile);
-				// The true argument makes a missing type throw, which the catch below absorbs.
+				// The true argument makes a missing type throw rather than return null.
 				Type proxyType = assem.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Driveway", true);
 				_DrawMethod = proxyType.GetMethod("Draw");
 				_GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
@@ -81,8 +81,9 @@ namespace Subassembly
 				_GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
 				_subassemblyProxy = Activator.CreateInstance(proxyType);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
 			}
 		}
 

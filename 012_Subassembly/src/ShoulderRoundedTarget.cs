@@ -70,8 +70,8 @@ namespace Subassembly
 	
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load or lookup failure is swallowed; fields set before the failure keep their
-			// values and the rest stay null.
+			// Any load or lookup failure is thrown again with the DLL's path, out of the static
+			// constructor.
 			try
 			{
 				Assembly asm = Assembly.LoadFrom(dllFile);
@@ -86,8 +86,9 @@ namespace Subassembly
 				
 				_subassemblyProxy = Activator.CreateInstance(tp);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
 			}
 		}
 	

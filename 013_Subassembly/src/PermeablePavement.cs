@@ -74,7 +74,7 @@ internal class PermeablePavement {
 
   _subassemblyProxy = Activator.CreateInstance(type);
   }
-  catch (System.Exception) { }
+  catch (System.Exception e) { throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e); }
   }
 
   private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath) {

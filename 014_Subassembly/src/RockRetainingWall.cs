@@ -73,8 +73,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load, type lookup or construction failure is swallowed, leaving the fields null;
-			// forwarding calls then throw at invocation rather than here.
+			// Any load, type lookup or construction failure is thrown again with the DLL's path, so
+			// the static constructor fails here rather than forwarding calls at invocation.
 			try
 			{
 				Assembly asm = Assembly.LoadFrom(dllFile);
@@ -88,8 +88,9 @@ namespace Subassembly
 
 				_subassemblyProxy = Activator.CreateInstance(type);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
 			}
 		}
 

@@ -90,8 +90,8 @@ var Reference2 = "System.dll";
             {
                 Assembly asm = Assembly.LoadFrom(dllFile);
                 // The type name is fixed here, independent of the namespace in the template;
-                // passing true makes a missing type throw, which the catch below swallows and
-                // leaves all method fields null.
+                // passing true makes a missing type throw, which the catch below throws again
+                // with the DLL's path.
                 Type _subassemblyProxy_class = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.EvenSlopeDitch",true);
                 _DrawMethod = _subassemblyProxy_class.GetMethod("Draw"); 
                 _GetLogicalNamesMethod = _subassemblyProxy_class.GetMethod("GetLogicalNames"); 
@@ -102,8 +102,9 @@ var Reference2 = "System.dll";
                 _subassemblyProxy = Activator.CreateInstance(_subassemblyProxy_class);    
  
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -109,12 +109,10 @@ namespace Subassembly
         {
             try
             {
-                // Any failure in loading, type lookup or construction is swallowed, leaving some
-                // or all fields null, so the calls below throw NullReferenceException instead of
-                // the load error.
+                // Any failure in loading, type lookup or construction is thrown again with the
+                // DLL's path, out of the static constructor.
                 System.Reflection.Assembly linkedAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
-                // Passing true makes GetType throw when the type is absent, which the catch below
-                // then absorbs.
+                // Passing true makes GetType throw when the type is absent.
                 Type CurbWallRadiusType = linkedAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.CurbWallRadius", true);
 
                 _DrawMethod = CurbWallRadiusType.GetMethod("Draw");
@@ -125,8 +123,9 @@ namespace Subassembly
                 // even when the method fields were already set.
                 _subassemblyProxy = System.Activator.CreateInstance(CurbWallRadiusType);
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

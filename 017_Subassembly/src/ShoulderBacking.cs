@@ -87,8 +87,8 @@ namespace Subassembly
                 // load resulting assembly to initialize methods and get class object
                 Assembly asmb = Assembly.LoadFrom(dllFile);
 
-                // The true argument makes a missing type throw. The catch below then leaves every
-                // method reference and the instance null.
+                // The true argument makes a missing type throw. The catch below throws it again
+                // with the DLL's path.
                 Type subassemblyType = asmb.GetType("Autodesk.SubassemblyComposer.CivilRuntime.ShoulderBacking", true);
                 _DrawMethod = subassemblyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = subassemblyType.GetMethod("GetLogicalNames");
@@ -99,8 +99,9 @@ namespace Subassembly
                 // the field holding it is static.
                 _subassemblyProxy = Activator.CreateInstance(subassemblyType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 
@@ -122,8 +123,8 @@ namespace Subassembly
 
         public void Draw()
         {
-            // If initialization failed, _DrawMethod is null and this call throws
-            // NullReferenceException. The same applies to the other forwarding methods below.
+            // If initialization failed, the type failed to initialize and this call throws
+            // TypeInitializationException. The same applies to the other forwarding methods below.
             _DrawMethod.Invoke(_subassemblyProxy, null);
         }
 

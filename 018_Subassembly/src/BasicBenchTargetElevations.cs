@@ -68,8 +68,8 @@ namespace Subassembly
         }
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving the fields null; the
-            // forwarding methods then fail when they are called, not here.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, so the
+            // static constructor fails here, not the forwarding methods when they are called.
             try
             {
                 Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
@@ -86,8 +86,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(subassemblyClass);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)

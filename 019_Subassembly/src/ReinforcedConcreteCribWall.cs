@@ -70,8 +70,8 @@ namespace Subassembly
         }
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving the proxy and method
-            // fields null; the forwarding methods then throw NullReferenceException when called.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 Assembly dllAssembly = Assembly.LoadFrom(dllFile);
@@ -86,9 +86,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(subassType);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // This is just to avoid the exception from potentially breaking our other program area.
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -71,8 +71,8 @@ namespace Subassembly {
 
 
         /// <summary>
-        /// Any failure while loading or binding is swallowed, leaving some or all members null; the
-        /// forwarding methods then fail on first call.
+        /// Any failure while loading or binding is thrown again with the DLL's path, out of the
+        /// static constructor.
         /// </summary>
         private static void InitializeMethods(string dllFile) {
             try {
@@ -88,8 +88,8 @@ namespace Subassembly {
                 // Created last, so the instance stays null if any earlier step throws.
                 _subassemblyProxy = System.Activator.CreateInstance(typeProxy);
             }
-            catch (Exception) {
-                // ignored
+            catch (Exception e) {
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
 
         }

@@ -83,8 +83,8 @@ namespace Subassembly
 		
 		static void InitializeMethods(string dllFile)
 		{
-			// Any load or lookup failure is swallowed, leaving the fields null; the first
-			// forwarding call then fails instead of type initialization.
+			// Any load or lookup failure is thrown again with the DLL's path, so type
+			// initialization fails instead of the first forwarding call.
 			try
 			{
 				Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -97,8 +97,9 @@ namespace Subassembly
 				
 				_subassemblyProxy = Activator.CreateInstance(th);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
 			}
 		}
 		

@@ -88,8 +88,8 @@ namespace Subassembly
       
       private static void InitializeMethods(string dllFile)
       {
-          // Any load, lookup or instantiation error is swallowed, which leaves the fields null and
-          // fails later at the first Invoke.
+          // Any load, lookup or instantiation error is thrown again with the DLL's path, so the
+          // static constructor fails rather than the first Invoke.
           try
           {
               Assembly shapeAssembly = Assembly.LoadFrom(dllFile);   
@@ -103,8 +103,9 @@ namespace Subassembly
 
               _subassemblyProxy = Activator.CreateInstance(shapeType);                        
           }
-          catch(Exception)
+          catch(Exception e)
           {
+              throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
           }       
       }
       

@@ -71,7 +71,7 @@ namespace Subassembly
                 _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (Exception) { }
+            catch (Exception e) { throw new ApplicationException("Failed to load proxy DLL " + dllFile, e); }
         }
 
         static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)

@@ -88,7 +88,7 @@ namespace Subassembly
                 _GetOutputParametersMethod = dllType.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(dllType);
             }
-            catch (System.Exception) { }
+            catch (System.Exception e) { throw new ApplicationException("Failed to load proxy DLL " + dllFile, e); }
         }
 
         static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)

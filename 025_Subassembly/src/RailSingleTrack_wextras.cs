@@ -74,8 +74,8 @@ namespace Subassembly
         
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving fields null and the
-            // proxy unusable.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 Assembly dll = Assembly.LoadFrom(dllFile);
@@ -88,8 +88,9 @@ namespace Subassembly
               _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch(Exception)
+            catch(Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
         

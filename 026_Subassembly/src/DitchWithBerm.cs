@@ -87,8 +87,8 @@ namespace Subassembly
         
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed; handles assigned before the
-            // failure keep their values and the rest stay null.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 // Load the Target DLL
@@ -104,8 +104,9 @@ namespace Subassembly
                 //create the subassembly instance.
                 _subassemblyProxy = Activator.CreateInstance(MyType);
             }
-            catch (Exception )
+            catch (Exception e)
             {
+                throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
 
         }

@@ -73,9 +73,8 @@ namespace Subassembly
         {
             try
             {
-                // Any load, type lookup or construction failure is swallowed here, which leaves
-                // the proxy and methods null; the first Draw or Get call then fails with a
-                // NullReferenceException.
+                // Any load, type lookup or construction failure is thrown again with the DLL's
+                // path, out of the static constructor.
                 System.Reflection.Assembly assemblyFromDll = System.Reflection.Assembly.LoadFrom(dllFile);
                 // The type name must match the class the template produces after the placeholder
                 // replacements above.
@@ -88,8 +87,9 @@ namespace Subassembly
 
                 _subassemblyProxy = System.Activator.CreateInstance(calculatorType);
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
             }
         }
 

@@ -73,8 +73,8 @@ namespace Subassembly
 
         private static void InitializeMethods(String dllFile)
         {
-           // Any load, lookup or construction failure is swallowed, leaving the remaining fields
-           // null; GetType with true throws if the type name is absent.
+           // Any load, lookup or construction failure is thrown again with the DLL's path;
+           // GetType with true throws if the type name is absent.
            try
             {
                 Assembly asmLib = Assembly.LoadFrom(dllFile);
@@ -88,8 +88,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(type_);
            }
-           catch (Exception)
+           catch (Exception e)
            {
+                throw new System.ApplicationException("Failed to load proxy DLL " + dllFile, e);
            }
         }
 

@@ -68,8 +68,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load failure is swallowed, leaving the method fields null; the forwarding
-			// methods then throw NullReferenceException.
+			// Any load failure is thrown again with the DLL's path, out of the static
+			// constructor.
 			try
 			{
 				var assembly = Assembly.LoadFrom(dllFile);
@@ -82,8 +82,9 @@ namespace Subassembly
 				_GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
 				_subassemblyProxy = Activator.CreateInstance(proxyType);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				throw new ApplicationException("Failed to load proxy DLL " + dllFile, e);
 			}
 		}
 
