@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -101,7 +102,7 @@ namespace Subassembly
                 CompilerResults compilerResults = csProvider.CompileAssemblyFromSource(compilerParam, new string[] { sourceCodes });
                 if (compilerResults.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResults.Errors.Cast<CompilerError>()));
                 }
             }  
         }

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -119,7 +120,7 @@ namespace Subassembly
                     // Compile errors surface as an exception from the static constructor, which
                     // makes the type unusable for the rest of the process.
                     throw new ApplicationException("Failed to compile assembly from source!"
-                        + cr.Errors.ToString());
+                        + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
             finally

@@ -185,7 +185,7 @@ internal class DalnoTecCurbs
         {
           // A failed compile throws out of the static constructor, so later uses of this type fail
           // with TypeInitializationException.
-          throw new System.ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+          throw new System.ApplicationException("Failed to compile assembly from source!" + System.Environment.NewLine + string.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compilerResult.Errors)));
         }
       }
     }

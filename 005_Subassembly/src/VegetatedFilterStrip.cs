@@ -5,6 +5,7 @@ namespace Subassembly
     using System.Reflection;
     using System.CodeDom.Compiler;
     using Microsoft.CSharp;
+    using System.Linq;
 
     internal class VegetatedFilterStrip
     {
@@ -103,7 +104,7 @@ namespace Subassembly
 		        {
 			        // A compile failure escapes the static constructor, so the type fails to
 			        // initialize and cannot be used for the rest of the process.
-			        throw (new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString()));
+			        throw (new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>())));
 		        }
 	        }
         }

@@ -4,6 +4,7 @@ using System.CodeDom.Compiler;
 using Microsoft.CSharp;
 using System.IO;
 using System.Windows.Forms;
+using System.Linq;
 
 
 namespace Subassembly {
@@ -112,7 +113,7 @@ namespace Subassembly {
                 CompilerResults compilerResults = provider.CompileAssemblyFromSource(complilerParam, new string[] {sourceCodes});
                 if (compilerResults.Errors.HasErrors)
                 {
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResults.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Reflection;
 using System.IO;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -125,7 +126,7 @@ namespace Subassembly
                                 {                                        
                                         // The compiler's error collection is appended so the
                                         // message carries the build diagnostics.
-                                        throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                                        throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                                 }
                         }
                 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 { 
@@ -106,7 +107,7 @@ namespace Subassembly
         CompilerResults loCompiled = loCompiler.CompileAssemblyFromSource(loParameters, new string[] { sourceCodes });
         if (loCompiled.Errors.HasErrors)
         {
-          throw new ApplicationException("Failed to compile assembly from source!" + loCompiled.Errors.ToString());
+          throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, loCompiled.Errors.Cast<CompilerError>()));
         }
       }
     }

@@ -6,6 +6,7 @@ namespace Subassembly
     using System.IO;
     using System.CodeDom.Compiler;
     using Microsoft.CSharp;
+    using System.Linq;
 
 	/// <summary>
 	/// Forwards calls to a type in a library generated from a template; everything is resolved
@@ -122,7 +123,7 @@ namespace Subassembly
                 // Warnings are ignored; only errors stop the build, and their text is added to the
                 // exception message.
                 if (cr.Errors.HasErrors)
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
             }
         }
         #region public calling methods

@@ -117,7 +117,7 @@ namespace Subassembly
                 {
                     // Compilation errors escape the static constructor, so the type fails to
                     // initialise for the rest of the process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }

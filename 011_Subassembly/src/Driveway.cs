@@ -102,7 +102,7 @@ namespace Subassembly
 				{
 					// Thrown from the static constructor, this surfaces to callers as a type
 					// initialization failure of Driveway.
-					throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+					throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
 				}
 			}
 		}

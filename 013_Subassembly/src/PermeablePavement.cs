@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.IO;
 using System.Windows.Forms;
+using System.Linq;
 
 namespace Subassembly {
 internal class PermeablePavement {
@@ -87,7 +88,7 @@ internal class PermeablePavement {
   // Compile errors surface as an ApplicationException, which reaches callers as a
   // TypeInitializationException.
   if (cr.Errors.HasErrors)
-  throw new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+  throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
   }
   }
 

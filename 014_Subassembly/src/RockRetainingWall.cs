@@ -7,6 +7,7 @@ namespace Subassembly
 	using System.Reflection;
 	using System.Windows.Forms;
 	using Microsoft.CSharp;
+	using System.Linq;
 
 
 	/// <summary>
@@ -106,7 +107,7 @@ namespace Subassembly
 				CompilerResults cr = csProvider.CompileAssemblyFromSource(cp, sourceCodes);
 				if (cr.Errors.HasErrors)
 				{
-					throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
 				}
 			}
 		}

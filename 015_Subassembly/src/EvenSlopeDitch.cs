@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -125,7 +126,7 @@ var Reference2 = "System.dll";
                 if (compilerResult.Errors.HasErrors)
                 {
                     // HasErrors ignores warnings, so a build with warnings only still succeeds.
-                    throw new ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResult.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             }
         }

@@ -1,6 +1,7 @@
 namespace Subassembly
 {
     using System;
+    using System.Linq;
 
     /// <summary>
     /// Class CurbWallRadius
@@ -150,7 +151,7 @@ namespace Subassembly
                 {
                     // Compile errors are joined into the message so they surface from the static
                     // constructor as a TypeInitializationException.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -117,7 +118,7 @@ namespace Subassembly
                 // compile
                 System.CodeDom.Compiler.CompilerResults compilerResult = provider.CompileAssemblyFromSource(cp, sourceCodes);
                 if (compilerResult.Errors.HasErrors)
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResult.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
             }
         }
 

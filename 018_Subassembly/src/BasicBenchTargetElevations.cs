@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.IO;
 using System.Windows.Forms;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -105,7 +106,7 @@ namespace Subassembly
                     // This exception escapes the static constructor, so the runtime wraps it in a
                     // TypeInitializationException and this type stays unusable for the rest of the
                     // process.
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -105,7 +106,7 @@ namespace Subassembly
                 {
                     // This exception escapes the static constructor as well, so a template that
                     // does not compile leaves the class unusable.
-                    throw new ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, result.Errors.Cast<CompilerError>()));
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Linq;
 
 
 
@@ -101,7 +102,7 @@ namespace Subassembly {
             using (Microsoft.CSharp.CSharpCodeProvider objCompiler = new Microsoft.CSharp.CSharpCodeProvider()) {
                 System.CodeDom.Compiler.CompilerResults cr = objCompiler.CompileAssemblyFromSource(objCompilerParameters, sourceCodes);
                 if (cr.Errors.HasErrors) {
-                    throw(new System.ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString()));
+                    throw(new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>())));
                 }
             }
         }

@@ -121,7 +121,7 @@ namespace Subassembly
 					// An exception here escapes the static constructor as
 					// TypeInitializationException, which makes the class unusable for the rest of
 					// the process.
-					throw new ApplicationException("Failed to compile assembly from source!" + compilerResults.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResults.Errors.Cast<CompilerError>()));
 				}
 			}
 			finally

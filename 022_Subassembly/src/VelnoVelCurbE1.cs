@@ -6,6 +6,7 @@ namespace Subassembly
     using System.Windows.Forms;
     using System.CodeDom.Compiler;
     using Microsoft.CSharp;
+    using System.Linq;
 
     /// <summary>
     /// Loads a compiled proxy library and forwards calls to it; the shared state is set once in the
@@ -119,7 +120,7 @@ namespace Subassembly
           {
               CompilerResults results = cSharpCodeProvider.CompileAssemblyFromSource(cp, sourceCodes);
               if(results.Errors.HasErrors)
-                 throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                 throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
           }
       }
 

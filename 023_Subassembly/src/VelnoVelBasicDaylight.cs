@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using System.Linq;
 
 
 namespace Subassembly
@@ -84,7 +85,7 @@ namespace Subassembly
                 System.CodeDom.Compiler.CompilerResults cr = cp.CompileAssemblyFromSource(cplrParams, new string[] { sourceCodes });
                 // This runs inside the static constructor, so a compile error reaches callers as a
                 // TypeInitializationException.
-                if (cr.Errors.HasErrors) { throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors.ToString()); }
+                if (cr.Errors.HasErrors) { throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<System.CodeDom.Compiler.CompilerError>())); }
             }
         }
 

@@ -2,6 +2,7 @@ namespace Subassembly
 {
     using System;
     using System.Reflection;
+    using System.Linq;
 
     class GabionWall
     {
@@ -101,7 +102,7 @@ namespace Subassembly
             {
                 System.CodeDom.Compiler.CompilerResults result = provider.CompileAssemblyFromSource(parms, sourceCodes);
                 if (result.Errors.HasErrors)
-                    throw new ApplicationException("Failed to compile assembly from source!" + result.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, result.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
             }
         }
         #endregion

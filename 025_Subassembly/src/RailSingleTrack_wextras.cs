@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -107,7 +108,7 @@ namespace Subassembly
                 // A compile failure throws out of the static constructor, which makes this type
                 // unusable for the rest of the process.
                 if (results.Errors.HasErrors)
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
             }
         }
         

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -124,7 +125,7 @@ namespace Subassembly
                 {
                     // An exception here escapes the static constructor, so the type fails to
                     // initialize and every later use of it throws.
-                    throw new ApplicationException("Failed to compile assembly from source!" + cr.Errors);
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, cr.Errors.Cast<CompilerError>()));
                 }
             }
         }

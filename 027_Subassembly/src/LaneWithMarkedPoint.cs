@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -107,7 +108,7 @@ namespace Subassembly
                     // which escapes the static constructor.
                     if (!compileRes.Errors.HasErrors) return;
 
-                    string mesg = "Failed to compile assembly from source!" + compileRes.Errors.ToString();
+                    string mesg = "Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compileRes.Errors.Cast<System.CodeDom.Compiler.CompilerError>());
                     throw new System.ApplicationException(mesg);
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Reflection;
 using System.IO;
+using System.Linq;
 
 // Warning: DO NOT manually modify this file!
 
@@ -107,7 +108,7 @@ namespace Subassembly
                 {
                     // This exception escapes the static constructor, which makes the type unusable
                     // for the rest of the process.
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<System.CodeDom.Compiler.CompilerError>()));
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.CSharp;
+using System.Linq;
 
 namespace Subassembly
 {
@@ -96,7 +97,7 @@ namespace Subassembly
 			{
 				var results = provider.CompileAssemblyFromSource(compilerParameters, new string[] { sourceCodes });
 				if (results.Errors.HasErrors)
-					throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+					throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
 			}
 		}
 
