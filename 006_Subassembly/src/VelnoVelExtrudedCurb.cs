@@ -12,7 +12,7 @@ namespace Subassembly {
     {
         /// <summary>
         /// Set once the proxy library is loaded; a library that fails to load fails the static
-        /// constructor instead.
+        /// constructor.
         /// </summary>
         private static object _subassemblyProxy = null;
         private static MethodInfo _DrawMethod = null;

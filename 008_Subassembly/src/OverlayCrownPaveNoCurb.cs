@@ -74,8 +74,8 @@ namespace Subassembly
 
     private static void InitializeMethods(string dllFile)
     {
-      // Any load or lookup failure is thrown again with the DLL's path, so the static
-      // constructor fails here rather than later calls at Invoke.
+      // Any load or lookup failure is thrown again with the DLL's path, out of the static
+      // constructor.
       try
       {
         Assembly loDllAssembly = Assembly.LoadFrom(dllFile);

@@ -68,8 +68,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(String dllFile)
 		{
-			// Any load or reflection failure is thrown again with the DLL's path, so the static
-			// constructor fails here rather than later Draw or Get calls.
+			// Any load or reflection failure is thrown again with the DLL's path, out of the static
+			// constructor.
 			try
 			{
 				Assembly assem = Assembly.LoadFrom(dllFile);

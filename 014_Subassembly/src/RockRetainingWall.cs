@@ -74,8 +74,8 @@ namespace Subassembly
 
 		private static void InitializeMethods(string dllFile)
 		{
-			// Any load, type lookup or construction failure is thrown again with the DLL's path, so
-			// the static constructor fails here rather than forwarding calls at invocation.
+			// Any load, type lookup or construction failure is thrown again with the DLL's path, out
+			// of the static constructor.
 			try
 			{
 				Assembly asm = Assembly.LoadFrom(dllFile);

@@ -69,8 +69,8 @@ namespace Subassembly
         }
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is thrown again with the DLL's path, so the
-            // static constructor fails here, not the forwarding methods when they are called.
+            // Any load, lookup or construction failure is thrown again with the DLL's path, out of
+            // the static constructor.
             try
             {
                 Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);

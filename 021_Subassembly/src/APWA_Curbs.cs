@@ -83,8 +83,8 @@ namespace Subassembly
 		
 		static void InitializeMethods(string dllFile)
 		{
-			// Any load or lookup failure is thrown again with the DLL's path, so type
-			// initialization fails instead of the first forwarding call.
+			// Any load or lookup failure is thrown again with the DLL's path, out of the static
+			// constructor.
 			try
 			{
 				Assembly assembly = Assembly.LoadFrom(dllFile);

@@ -89,8 +89,8 @@ namespace Subassembly
       
       private static void InitializeMethods(string dllFile)
       {
-          // Any load, lookup or instantiation error is thrown again with the DLL's path, so the
-          // static constructor fails rather than the first Invoke.
+          // Any load, lookup or instantiation error is thrown again with the DLL's path, out of
+          // the static constructor.
           try
           {
               Assembly shapeAssembly = Assembly.LoadFrom(dllFile);   
