@@ -39,12 +39,12 @@ namespace Subassembly
 			{
 				if (File.Exists(templateFile))
 				{
-					DateTime dInDll = File.GetLastWriteTime(dllFilePath);
+					DateTime dDll = File.GetLastWriteTime(dllFilePath);
 					DateTime dTemplate = File.GetLastWriteTime(templateFile);
 					
 					// Rebuild only when the template was written after the DLL; an equal timestamp
 					// keeps the existing DLL.
-					if (dInDll < dTemplate)
+					if (dDll < dTemplate)
 						rebuildDll = true;
 				}
 				else
@@ -88,14 +88,14 @@ namespace Subassembly
 			try
 			{
 				Assembly assembly = Assembly.LoadFrom(dllFile);
-				Type th = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.APWA_Curbs", true);
+				Type type = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.APWA_Curbs", true);
 				
-				_DrawMethod = th.GetMethod("Draw");
-				_GetLogicalNamesMethod = th.GetMethod("GetLogicalNames");
-				_GetInputParametersMethod = th.GetMethod("GetInputParameters");
-				_GetOutputParametersMethod = th.GetMethod("GetOutputParameters");
+				_DrawMethod = type.GetMethod("Draw");
+				_GetLogicalNamesMethod = type.GetMethod("GetLogicalNames");
+				_GetInputParametersMethod = type.GetMethod("GetInputParameters");
+				_GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
 				
-				_subassemblyProxy = Activator.CreateInstance(th);
+				_subassemblyProxy = Activator.CreateInstance(type);
 			}
 			catch (Exception e)
 			{

@@ -31,10 +31,10 @@ namespace Subassembly
             }
             else if (File.Exists(templateFilePath))
             {
-                DateTime createTime = File.GetLastWriteTime(dllPath);
-                DateTime templateFileCreateTime = File.GetLastWriteTime(templateFilePath);
+                DateTime dllWriteTime = File.GetLastWriteTime(dllPath);
+                DateTime templateFileWriteTime = File.GetLastWriteTime(templateFilePath);
 
-                if (createTime < templateFileCreateTime)
+                if (dllWriteTime < templateFileWriteTime)
                     recompile = true;
             }
             else
@@ -75,9 +75,9 @@ namespace Subassembly
             {
                 // Any load, lookup or construction error is thrown again with the DLL's path, out
                 // of the static constructor.
-                Assembly clsass = Assembly.LoadFrom(dllFile);
+                Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
                 // The type name passed as true makes GetType throw instead of returning null.
-                Type clsType = clsass.GetType(@"Autodesk.SubassemblyComposer.CivilRuntime.BasicBench", true);
+                Type clsType = proxyAssembly.GetType(@"Autodesk.SubassemblyComposer.CivilRuntime.BasicBench", true);
 
                 _DrawMethod = clsType.GetMethod(@"Draw");
                 _GetLogicalNamesMethod = clsType.GetMethod(@"GetLogicalNames");

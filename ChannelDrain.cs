@@ -60,12 +60,12 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "ChannelDrain");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "5fb3d315bd164356953611bf8a31e1a3");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
-                string subUIPath = "System.Windows.Forms.dll";
+                string windowsFormsDLLPath = "System.Windows.Forms.dll";
                 string microsoftCSharpDLLPath = "Microsoft.CSharp.dll";
 
                 string[] assembliesReferenced = 
                         new string[]{
-                                        subUIPath,	
+                                        windowsFormsDLLPath,	
                                         microsoftCSharpDLLPath,
                                         "System.dll"	
                                       };	

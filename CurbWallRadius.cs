@@ -141,12 +141,12 @@ namespace Subassembly
         {
             // The third argument asks the compiler to write the assembly to outputDLLPath rather
             // than keep it only in memory.
-            System.CodeDom.Compiler.CompilerParameters p = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
-            p.GenerateExecutable = false;
+            System.CodeDom.Compiler.CompilerParameters parameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            parameters.GenerateExecutable = false;
 
             using (Microsoft.CSharp.CSharpCodeProvider provider = new Microsoft.CSharp.CSharpCodeProvider())
             {
-                System.CodeDom.Compiler.CompilerResults results = provider.CompileAssemblyFromSource(p, new string[] { sourceCodes });
+                System.CodeDom.Compiler.CompilerResults results = provider.CompileAssemblyFromSource(parameters, new string[] { sourceCodes });
                 if (results.Errors.HasErrors)
                 {
                     // Compile errors are joined into the message so they surface from the static

@@ -33,8 +33,8 @@ namespace Subassembly
 
             // The template is looked up beside the host executable, while the proxy DLL lives
             // beside this assembly, so the two can be in different folders.
-            string templatePath = Path.GetDirectoryName(Application.ExecutablePath);
-            string templateFile = Path.Combine(templatePath, "ProxyDllTemplate.tpl");
+            string templateDir = Path.GetDirectoryName(Application.ExecutablePath);
+            string templateFile = Path.Combine(templateDir, "ProxyDllTemplate.tpl");
             bool needCompile = false;
             if (!File.Exists(dllFile))
             {
@@ -62,10 +62,10 @@ namespace Subassembly
             if (needCompile)
             {
                 //create proxy dll from the template.
-                string tmp = File.ReadAllText(templateFile);
+                string templateCodes = File.ReadAllText(templateFile);
                 // Each placeholder token in the template is replaced with this subassembly's fixed
                 // class name, file name and version before compiling.
-                string sourceCodes = tmp.Replace("%SubassemblyClassName_Proxy%", "DitchWithBerm");
+                string sourceCodes = templateCodes.Replace("%SubassemblyClassName_Proxy%", "DitchWithBerm");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "c73ef217b2504e25b97e147e051c017a");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "10.4.524.0");
 

@@ -51,10 +51,10 @@ namespace Subassembly
 				strProxyCodes = strProxyCodes.Replace("%XamlFileName_Proxy%", "a4bd88624fa940be8e3296706f817676");
 				strProxyCodes = strProxyCodes.Replace("%Version_Proxy%", "12.0.1055.0");
 				// Referenced assemblies for compiling.
-				string mscorlib = "System.Windows.Forms.dll";
+				string formslib = "System.Windows.Forms.dll";
 				string csharplib = "Microsoft.CSharp.dll";
 				string systemlib = "System.dll";
-				string[] references = { mscorlib, csharplib, systemlib };
+				string[] references = { formslib, csharplib, systemlib };
 				// Deleted first so a compile that produces no output cannot leave the older DLL to
 				// be loaded.
 				if (File.Exists(proxyClassDll))

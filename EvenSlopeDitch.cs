@@ -33,20 +33,20 @@ namespace Subassembly
             // compile C# codes into a dll if:
             // (1) The dll File doesn't exist.
             // (2) The dll File exists, but the template file is more recent than the dll File.
-            bool regenerated = false;
+            bool regenerate = false;
             // A missing DLL is rebuilt even when the template is also missing; ReadAllText below
             // then throws from the static constructor, which surfaces as a
             // TypeInitializationException on every later use of this type.
             if (!File.Exists(dllFilePath))
-                regenerated = true;
+                regenerate = true;
             else if (File.Exists(templateFile)) // while couldn't find the proxy template file, that means user want to use the dll directly.
             {
-                var writeLastTime = File.GetLastWriteTime(dllFilePath);
-                var lastWriteTime = File.GetLastWriteTime(templateFile);
+                var dllWriteTime = File.GetLastWriteTime(dllFilePath);
+                var templateWriteTime = File.GetLastWriteTime(templateFile);
                 // Rebuild only when the template's last-write time is strictly later; equal
                 // timestamps keep the existing DLL.
-                if (writeLastTime < lastWriteTime)
-                    regenerated = true;
+                if (dllWriteTime < templateWriteTime)
+                    regenerate = true;
             }
             else
             {
@@ -55,7 +55,7 @@ namespace Subassembly
                 return;
             }
 
-            if (regenerated)    // build the dll file
+            if (regenerate)    // build the dll file
             {
                 string sourceCodes = File.ReadAllText(templateFile);
                 // CodeTemplate contains %PlaceHolder% need to replace, and then output into c# files.
@@ -93,14 +93,14 @@ var Reference2 = "System.dll";
                 // The type name is fixed here, independent of the namespace in the template;
                 // passing true makes a missing type throw, which the catch below throws again
                 // with the DLL's path.
-                Type _subassemblyProxy_class = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.EvenSlopeDitch",true);
-                _DrawMethod = _subassemblyProxy_class.GetMethod("Draw"); 
-                _GetLogicalNamesMethod = _subassemblyProxy_class.GetMethod("GetLogicalNames"); 
-                _GetInputParametersMethod = _subassemblyProxy_class.GetMethod("GetInputParameters"); 
-                _GetOutputParametersMethod = _subassemblyProxy_class.GetMethod("GetOutputParameters"); 
+                Type proxyClass = asm.GetType("Autodesk.SubassemblyComposer.CivilRuntime.EvenSlopeDitch",true);
+                _DrawMethod = proxyClass.GetMethod("Draw"); 
+                _GetLogicalNamesMethod = proxyClass.GetMethod("GetLogicalNames"); 
+                _GetInputParametersMethod = proxyClass.GetMethod("GetInputParameters"); 
+                _GetOutputParametersMethod = proxyClass.GetMethod("GetOutputParameters"); 
                 // The instance is created last, so any earlier failure leaves _subassemblyProxy
                 // null as well.
-                _subassemblyProxy = Activator.CreateInstance(_subassemblyProxy_class);    
+                _subassemblyProxy = Activator.CreateInstance(proxyClass);    
  
             }
             catch(Exception e)

@@ -59,11 +59,11 @@ namespace Subassembly
                 string[] referencedAssemblies = new string[3];
                 string WindowsFormDllRef = "System.Windows.Forms.dll";
                 string CSharpRef = "Microsoft.CSharp.dll";
-                string SystemSRef = "System.dll";
+                string SystemRef = "System.dll";
 
                 referencedAssemblies[0] = WindowsFormDllRef;
                 referencedAssemblies[1] = CSharpRef;
-                referencedAssemblies[2] = SystemSRef;
+                referencedAssemblies[2] = SystemRef;
 
                 //delete old dll file
                 if (System.IO.File.Exists(proxyDllFile))

@@ -53,10 +53,10 @@ namespace Subassembly
             else if (File.Exists(templateFile))
             {
                DateTime fileLastWriteTime = File.GetLastWriteTime(proxyPath);
-               DateTime tempLateFileLastWriteTime = File.GetLastWriteTime(templateFile);
+               DateTime templateFileLastWriteTime = File.GetLastWriteTime(templateFile);
                // The comparison is strict, so a library stamped at the same moment as the template
                // is kept as it is.
-               if (fileLastWriteTime < tempLateFileLastWriteTime)
+               if (fileLastWriteTime < templateFileLastWriteTime)
                {
                   recreateProxyDll = true;
                }

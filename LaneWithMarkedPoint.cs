@@ -27,9 +27,9 @@ namespace Subassembly
 
             // The proxy DLL sits next to this assembly, while the template is read from the folder
             // of the running executable, so the two may be in different directories.
-            string sourceCodeLocation = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string assemblyLocation = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             string outputDllFileName =
-                System.IO.Path.Combine(sourceCodeLocation, "b99c3e781bf841fe9eabb5f476bae9fa" + "_Proxy.dll");
+                System.IO.Path.Combine(assemblyLocation, "b99c3e781bf841fe9eabb5f476bae9fa" + "_Proxy.dll");
 
             string templateFileDir =
                 System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
@@ -42,10 +42,10 @@ namespace Subassembly
             if (!System.IO.File.Exists(outputDllFileName)) ToGenerate = true; 
             else if (System.IO.File.Exists(sourceCodeTemplatePath))
             {
-                System.DateTime compiledDataTime = System.IO.File.GetLastWriteTime(outputDllFileName);
+                System.DateTime compiledDateTime = System.IO.File.GetLastWriteTime(outputDllFileName);
                 System.DateTime templateLastWriteTime = System.IO.File.GetLastWriteTime(sourceCodeTemplatePath);
                 // A strictly older DLL triggers a rebuild; equal timestamps keep the existing DLL.
-                if (compiledDataTime < templateLastWriteTime) ToGenerate = true;
+                if (compiledDateTime < templateLastWriteTime) ToGenerate = true;
             }
             else
             {
@@ -79,14 +79,14 @@ namespace Subassembly
                 System.Reflection.Assembly assemblyFromDll = System.Reflection.Assembly.LoadFrom(dllFile);
                 // The type name must match the class the template produces after the placeholder
                 // replacements above.
-                System.Type calculatorType = assemblyFromDll.GetType("Autodesk.SubassemblyComposer.CivilRuntime.LaneWithMarkedPoint", true);
+                System.Type subassemblyType = assemblyFromDll.GetType("Autodesk.SubassemblyComposer.CivilRuntime.LaneWithMarkedPoint", true);
 
-                _DrawMethod  = calculatorType.GetMethod("Draw");
-                _GetLogicalNamesMethod  = calculatorType.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod  = calculatorType.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod  = calculatorType.GetMethod("GetOutputParameters");
+                _DrawMethod  = subassemblyType.GetMethod("Draw");
+                _GetLogicalNamesMethod  = subassemblyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod  = subassemblyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod  = subassemblyType.GetMethod("GetOutputParameters");
 
-                _subassemblyProxy = System.Activator.CreateInstance(calculatorType);
+                _subassemblyProxy = System.Activator.CreateInstance(subassemblyType);
             }
             catch (System.Exception e)
             {

@@ -36,12 +36,12 @@ namespace Subassembly
         // existing proxy instead of failing.
         if (File.Exists(templatePath))
         {
-          DateTime outDatetime = File.GetLastWriteTime(assemblyPath);
-          DateTime scriptInfoDatetime = File.GetLastWriteTime(templatePath);
+          DateTime assemblyDatetime = File.GetLastWriteTime(assemblyPath);
+          DateTime templateDatetime = File.GetLastWriteTime(templatePath);
           
           // Rebuild only when the template was written after the proxy, so editing the template
           // forces regeneration on next load.
-          if (outDatetime < scriptInfoDatetime)
+          if (assemblyDatetime < templateDatetime)
             rebuildAssembly = true;
         }
         else

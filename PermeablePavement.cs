@@ -83,8 +83,8 @@ internal class PermeablePavement {
   System.CodeDom.Compiler.CompilerParameters objCompilerParameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
   objCompilerParameters.GenerateExecutable = false;
 
-  using (Microsoft.CSharp.CSharpCodeProvider objCSharpCodePrivoder = new Microsoft.CSharp.CSharpCodeProvider()) {
-  System.CodeDom.Compiler.CompilerResults cr = objCSharpCodePrivoder.CompileAssemblyFromSource(objCompilerParameters, new string[] { sourceCodes });
+  using (Microsoft.CSharp.CSharpCodeProvider objCSharpCodeProvider = new Microsoft.CSharp.CSharpCodeProvider()) {
+  System.CodeDom.Compiler.CompilerResults cr = objCSharpCodeProvider.CompileAssemblyFromSource(objCompilerParameters, new string[] { sourceCodes });
   // Compile errors surface as an ApplicationException, which reaches callers as a
   // TypeInitializationException.
   if (cr.Errors.HasErrors)

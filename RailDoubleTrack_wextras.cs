@@ -34,8 +34,8 @@ namespace Subassembly
             else if (File.Exists(templateFilePath))
             {
                 var dtDLLFile = File.GetLastWriteTime(subassemblyProxyDLL);
-                var dtSourceFile = File.GetLastWriteTime(templateFilePath);
-                if (dtDLLFile < dtSourceFile)
+                var dtTemplateFile = File.GetLastWriteTime(templateFilePath);
+                if (dtDLLFile < dtTemplateFile)
                     bCompileProxyDLL = true;
             }
             else
@@ -79,15 +79,15 @@ namespace Subassembly
            try
             {
                 Assembly asmLib = Assembly.LoadFrom(dllFile);
-                System.Type type_ = asmLib.GetType("Autodesk.SubassemblyComposer.CivilRuntime.RailDoubleTrack_wextras", true);
+                System.Type type = asmLib.GetType("Autodesk.SubassemblyComposer.CivilRuntime.RailDoubleTrack_wextras", true);
                 // GetMethod returns null for a missing name, and Invoke on that entry then throws
                 // a NullReferenceException.
-                _DrawMethod = type_.GetMethod("Draw");
-                _GetLogicalNamesMethod = type_.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod = type_.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod = type_.GetMethod("GetOutputParameters");
+                _DrawMethod = type.GetMethod("Draw");
+                _GetLogicalNamesMethod = type.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = type.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
 
-                _subassemblyProxy = Activator.CreateInstance(type_);
+                _subassemblyProxy = Activator.CreateInstance(type);
            }
            catch (Exception e)
            {

@@ -26,8 +26,8 @@ namespace Subassembly
 		{
 			string myDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			string proxyDllFile = Path.Combine(myDir, "0756d009fcca4f4b82e2de064316bccc_Proxy.dll");
-			string proxyCodeTemplateFilePath = Path.GetDirectoryName(Application.ExecutablePath);
-			string proxyCodeTemplateFile = Path.Combine(proxyCodeTemplateFilePath, "ProxyDllTemplate.tpl");
+			string proxyCodeTemplateDir = Path.GetDirectoryName(Application.ExecutablePath);
+			string proxyCodeTemplateFile = Path.Combine(proxyCodeTemplateDir, "ProxyDllTemplate.tpl");
 
 			// compile this subassembly proxy dll if it does not exist, or the template file is newer than the compiled one.
 			bool bNeedCompile = false;

@@ -64,7 +64,7 @@ namespace Subassembly
                 string referenceWinDll = "System.Windows.Forms.dll";
                 string referenceCSharpDll = "Microsoft.CSharp.dll";
                 string referenceSystemDll = "System.dll";
-                string[] assmblies = { referenceWinDll, referenceCSharpDll, referenceSystemDll };
+                string[] assemblies = { referenceWinDll, referenceCSharpDll, referenceSystemDll };
 
                 // The old library is removed before compiling so the output path is free to be
                 // written. If compilation then fails, no library is left, and the next load
@@ -74,7 +74,7 @@ namespace Subassembly
 
                 // A compile failure throws out of the static constructor, so the type fails to
                 // initialize and later uses of it throw TypeInitializationException.
-                CompileCodes(csharpCodes, assmblies, dllFile);
+                CompileCodes(csharpCodes, assemblies, dllFile);
             }
 
             // then we initialize method pointer

@@ -44,10 +44,10 @@ namespace Subassembly
                 if (File.Exists(proxyTemplatePath))
                 {
                     DateTime proxyDllCreatedTime = File.GetLastWriteTime(outputDLLPath);
-                    DateTime proxyTemplateDllTime = File.GetLastWriteTime(proxyTemplatePath);
+                    DateTime proxyTemplateTime = File.GetLastWriteTime(proxyTemplatePath);
                     // Rebuilds only when the template was written after the library; equal
                     // timestamps keep the current library.
-                    if (proxyDllCreatedTime < proxyTemplateDllTime)
+                    if (proxyDllCreatedTime < proxyTemplateTime)
                         needToRecompile = true;
                 }
                 else
@@ -92,14 +92,14 @@ namespace Subassembly
                 // LoadFrom locks the file for the process lifetime, so a rebuild in the same
                 // process cannot delete it.
                 Assembly compiledAssembly = Assembly.LoadFrom(dllFile);
-                Type compliledSubassemblyType = compiledAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.StructuralSteelPlateVehicularUndercrossing", true);
-                _DrawMethod = compliledSubassemblyType.GetMethod("Draw");
-                _GetLogicalNamesMethod = compliledSubassemblyType.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod = compliledSubassemblyType.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod = compliledSubassemblyType.GetMethod("GetOutputParameters");
+                Type compiledSubassemblyType = compiledAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.StructuralSteelPlateVehicularUndercrossing", true);
+                _DrawMethod = compiledSubassemblyType.GetMethod("Draw");
+                _GetLogicalNamesMethod = compiledSubassemblyType.GetMethod("GetLogicalNames");
+                _GetInputParametersMethod = compiledSubassemblyType.GetMethod("GetInputParameters");
+                _GetOutputParametersMethod = compiledSubassemblyType.GetMethod("GetOutputParameters");
                 // Any failure here is thrown again with the DLL's path, out of the static
                 // constructor.
-                _subassemblyProxy = Activator.CreateInstance(compliledSubassemblyType);
+                _subassemblyProxy = Activator.CreateInstance(compiledSubassemblyType);
             } 
             catch (Exception e)
             {
@@ -117,9 +117,9 @@ namespace Subassembly
             CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             cp.GenerateExecutable = false;
 
-            using (Microsoft.CSharp.CSharpCodeProvider pc = new CSharpCodeProvider())
+            using (Microsoft.CSharp.CSharpCodeProvider provider = new CSharpCodeProvider())
             {
-                CompilerResults cr = pc.CompileAssemblyFromSource(cp, sourceCodes);
+                CompilerResults cr = provider.CompileAssemblyFromSource(cp, sourceCodes);
                 // Warnings are ignored; only errors stop the build, and their text is added to the
                 // exception message.
                 if (cr.Errors.HasErrors)

@@ -94,12 +94,12 @@ namespace Subassembly
         {
 	        // The third argument asks the compiler to write debug information alongside the
 	        // library.
-	        CompilerParameters cplist = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
-	        cplist.GenerateExecutable = false;
+	        CompilerParameters compilerParameters = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+	        compilerParameters.GenerateExecutable = false;
 
 	        using (CSharpCodeProvider cprovider = new CSharpCodeProvider())
 	        {
-		        CompilerResults results = cprovider.CompileAssemblyFromSource(cplist, sourceCodes);
+		        CompilerResults results = cprovider.CompileAssemblyFromSource(compilerParameters, sourceCodes);
 		        if (results.Errors.HasErrors)
 		        {
 			        // A compile failure escapes the static constructor, so the type fails to

@@ -16,8 +16,8 @@ namespace Subassembly
         {
             // This is the folder of the running assembly, and the built library is placed beside
             // it.
-            string mscorlibLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string proxyDLLPathName = Path.Combine(mscorlibLocation, "bcbbb793dd644dd7b118614f2d89ad92_Proxy.dll");
+            string assemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string proxyDLLPathName = Path.Combine(assemblyLocation, "bcbbb793dd644dd7b118614f2d89ad92_Proxy.dll");
             // The template is read from the host application's folder, not from this assembly's
             // folder.
             string applicationProgramLocation = Path.GetDirectoryName(Application.ExecutablePath);
@@ -38,11 +38,11 @@ namespace Subassembly
             }
             if (proxyDLLshouldBeRebuilt)
             {
-                string cSharpCodes = File.ReadAllText(templateCSharpCodesFileLocation);
+                string templateContent = File.ReadAllText(templateCSharpCodesFileLocation);
                 // Each placeholder is replaced in every place it appears in the template text.
-                string templateContent = cSharpCodes.Replace("%SubassemblyClassName_Proxy%", "VelnoVelBasicDaylight");
-                templateContent = templateContent.Replace("%XamlFileName_Proxy%", "bcbbb793dd644dd7b118614f2d89ad92");
-                templateContent = templateContent.Replace("%Version_Proxy%", "12.0.1055.0");
+                string cSharpCodes = templateContent.Replace("%SubassemblyClassName_Proxy%", "VelnoVelBasicDaylight");
+                cSharpCodes = cSharpCodes.Replace("%XamlFileName_Proxy%", "bcbbb793dd644dd7b118614f2d89ad92");
+                cSharpCodes = cSharpCodes.Replace("%Version_Proxy%", "12.0.1055.0");
                 string systemWindowsForms = @"System.Windows.Forms.dll";
                 string microsoftCSharp = @"Microsoft.CSharp.dll";
                 string systemDLL = @"System.dll";
@@ -52,7 +52,7 @@ namespace Subassembly
                 // path.
                 if (File.Exists(proxyDLLPathName)) { File.Delete(proxyDLLPathName); }
 
-                CompileCodes(templateContent, referencedAssemblies, proxyDLLPathName);
+                CompileCodes(cSharpCodes, referencedAssemblies, proxyDLLPathName);
             }
 
             InitializeMethods(proxyDLLPathName);
@@ -62,10 +62,10 @@ namespace Subassembly
         {
             try
             {
-                System.Reflection.Assembly ass = System.Reflection.Assembly.LoadFrom(dllFile);
+                System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(dllFile);
                 // The type name must match the class name substituted into the template at line
                 // 39. Passing true makes a missing type throw into the catch below.
-                Type proxyType = ass.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelBasicDaylight", true);
+                Type proxyType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelBasicDaylight", true);
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
                 _GetInputParametersMethod = proxyType.GetMethod("GetInputParameters");

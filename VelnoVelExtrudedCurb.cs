@@ -60,10 +60,10 @@ namespace Subassembly {
                 dllTemplateCodes = dllTemplateCodes.Replace("%XamlFileName_Proxy%", "f2a630bc55024ea794ad5ed099ec3ebe");
                 dllTemplateCodes = dllTemplateCodes.Replace("%Version_Proxy%", "12.0.1055.0");
 
-                var winfromDLL = "System.Windows.Forms.dll";
-                var winCSharpDLL = "Microsoft.CSharp.dll";
+                var winFormsDLL = "System.Windows.Forms.dll";
+                var cSharpDLL = "Microsoft.CSharp.dll";
                 var systemDLL = "System.dll";
-                string[] assembliesReferenced =new string[]{winfromDLL, winCSharpDLL, systemDLL};
+                string[] assembliesReferenced =new string[]{winFormsDLL, cSharpDLL, systemDLL};
 
                 // Deleting first keeps a failed compile from leaving the outdated library in place
                 // to be loaded.
@@ -105,12 +105,12 @@ namespace Subassembly {
         static private void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
             // The third argument asks for debug information alongside the library.
-            CompilerParameters complilerParam = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
-            complilerParam.GenerateExecutable = false;
+            CompilerParameters compilerParam = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
+            compilerParam.GenerateExecutable = false;
 
             using (CSharpCodeProvider provider = new CSharpCodeProvider())
             {
-                CompilerResults compilerResults = provider.CompileAssemblyFromSource(complilerParam, new string[] {sourceCodes});
+                CompilerResults compilerResults = provider.CompileAssemblyFromSource(compilerParam, new string[] {sourceCodes});
                 if (compilerResults.Errors.HasErrors)
                 {
                     throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, compilerResults.Errors.Cast<CompilerError>()));

@@ -89,11 +89,11 @@ namespace Subassembly
                 {
                         try
                         {
-                                var ass = System.Reflection.Assembly.LoadFrom(dllFile);
+                                var assembly = System.Reflection.Assembly.LoadFrom(dllFile);
 
                                 // Passing true makes GetType throw when the type is absent instead
                                 // of returning null.
-                                var t = ass.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelRainGardenNoCurb", true);
+                                var t = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelRainGardenNoCurb", true);
 
                                 // GetMethod by name alone throws AmbiguousMatchException if the
                                 // built type has overloads of that name.

@@ -29,38 +29,38 @@ namespace Subassembly
             // The generated library sits beside this assembly, while the template is looked up
             // beside the host executable; the two folders can differ.
             string currentDirPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string filePath2 = Path.Combine(currentDirPath, "e9da9dacb3fa4f63a2258f9db9a1feb3_Proxy.dll");
+            string dllPath = Path.Combine(currentDirPath, "e9da9dacb3fa4f63a2258f9db9a1feb3_Proxy.dll");
 
-            string currentPath3 = Path.GetDirectoryName(Application.ExecutablePath);
-            string filePath4 = Path.Combine(currentPath3, "ProxyDllTemplate.tpl");
+            string exeDirPath = Path.GetDirectoryName(Application.ExecutablePath);
+            string templatePath = Path.Combine(exeDirPath, "ProxyDllTemplate.tpl");
 
             bool toCompile = false;
 
-            if (!File.Exists(filePath2))
+            if (!File.Exists(dllPath))
                 toCompile = true;
             else
             {
-                if (File.Exists(filePath4))
+                if (File.Exists(templatePath))
                 {
-                    DateTime time1 = File.GetLastWriteTime(filePath2);
-                    DateTime time2 = File.GetLastWriteTime(filePath4);
+                    DateTime dllTime = File.GetLastWriteTime(dllPath);
+                    DateTime templateTime = File.GetLastWriteTime(templatePath);
                     // Rebuild only when the template was written after the library; equal
                     // timestamps keep the existing library.
-                    if (time1 < time2)
+                    if (dllTime < templateTime)
                         toCompile = true;
                 }
                 else
                 {
                     // With a built library present but no template to compare against, the
                     // existing library is loaded as it is.
-                    InitializeMethods(filePath2);
+                    InitializeMethods(dllPath);
                     return;
                 }
             }
 
             if (toCompile)
             {
-                string sourceCodes = File.ReadAllText(filePath4);
+                string sourceCodes = File.ReadAllText(templatePath);
                 sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "VelnoVelRainGardenV");
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "e9da9dacb3fa4f63a2258f9db9a1feb3");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
@@ -72,13 +72,13 @@ namespace Subassembly
 
                 // The old library is removed before compiling so a stale copy cannot be loaded if
                 // the output path is reused.
-                if (File.Exists(filePath2))
-                    File.Delete(filePath2);
+                if (File.Exists(dllPath))
+                    File.Delete(dllPath);
 
-                CompileCodes(sourceCodes, assemblyReferenced, filePath2);
+                CompileCodes(sourceCodes, assemblyReferenced, dllPath);
             }
 
-            InitializeMethods(filePath2);
+            InitializeMethods(dllPath);
         }
 
         private static void InitializeMethods(string dllFile)
@@ -87,10 +87,10 @@ namespace Subassembly
            // of the static constructor.
            try
            {
-                Assembly ass = Assembly.LoadFrom(dllFile);
+                Assembly assembly = Assembly.LoadFrom(dllFile);
                 // The type name is fixed, so the template must declare exactly this namespace and
                 // class after placeholder substitution.
-                Type subassemblyProxyType = ass.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelRainGardenV", throwOnError:true);
+                Type subassemblyProxyType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelRainGardenV", throwOnError:true);
                 _DrawMethod = subassemblyProxyType.GetMethod("Draw");
                  _GetLogicalNamesMethod = subassemblyProxyType.GetMethod("GetLogicalNames");
                 _GetInputParametersMethod = subassemblyProxyType.GetMethod("GetInputParameters");
