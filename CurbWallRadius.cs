@@ -86,10 +86,7 @@ namespace Subassembly
                 codes = codes.Replace("%XamlFileName_Proxy%", "6f39431b5b694bae8deb7e88e33a1432");
                 codes = codes.Replace("%Version_Proxy%", "17.2.0.0");
 
-                string dll1 = "System.Windows.Forms.dll";
-                string dll2 = "Microsoft.CSharp.dll";
-                string dll3 = "System.dll";
-                string[] assemblyReferenced = new string[] { dll1, dll2, dll3 };
+                string[] assemblyReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old DLL is removed before compiling; if compilation then throws, no proxy is
                 // left on disk and the next load retries the build.

@@ -98,10 +98,7 @@ internal class DalnoTecCurbs
         proxyCodes = proxyCodes.Replace("%XamlFileName_Proxy%","38d1498e81934d62b304f4b04111c14c");
         proxyCodes = proxyCodes.Replace("%Version_Proxy%","12.0.1055.0");
 
-        string assemblyReferenced_1 = @"System.Windows.Forms.dll";
-        string assemblyReferenced_2 = @"Microsoft.CSharp.dll";
-        string assemblyReferenced_3 = @"System.dll";
-        string[] assembliesReferenced = { assemblyReferenced_1,assemblyReferenced_2,assemblyReferenced_3 };
+        string[] assembliesReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
         // The old library is deleted before compiling. If compilation then fails, no library is
         // left behind, so the next process that loads this type tries to generate it again.

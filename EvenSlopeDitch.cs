@@ -59,26 +59,21 @@ namespace Subassembly
             {
                 string sourceCodes = File.ReadAllText(templateFile);
                 // CodeTemplate contains %PlaceHolder% need to replace, and then output into c# files.
-                var sourceCodes2 = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "EvenSlopeDitch");
+                sourceCodes = sourceCodes.Replace("%SubassemblyClassName_Proxy%", "EvenSlopeDitch");
                 // Placeholders are replaced by plain text, so a placeholder missing from the
                 // template simply stays unchanged.
-                sourceCodes2 = sourceCodes2.Replace("%XamlFileName_Proxy%", "7fcf0be58fcc40ef957e63ec5c9c287c");
-                sourceCodes2 = sourceCodes2.Replace("%Version_Proxy%", "17.2.0.0");  
+                sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "7fcf0be58fcc40ef957e63ec5c9c287c");
+                sourceCodes = sourceCodes.Replace("%Version_Proxy%", "17.2.0.0");  
 
                 ///////////////////compile codes into a dll file/////////////////////////////
 
-            var Reference0 = "System.Windows.Forms.dll";
-var Reference1 = "Microsoft.CSharp.dll";
-var Reference2 = "System.dll";
-
-
-            string[] assembliesReferenced = new string[] { Reference0, Reference1, Reference2 };
+                string[] assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old DLL is removed before compiling, so a failed compile leaves no DLL and
                 // the next load takes the "missing DLL" branch again.
                 if (File.Exists(dllFilePath))
                    File.Delete(dllFilePath);
-                CompileCodes(sourceCodes2, assembliesReferenced, dllFilePath);
+                CompileCodes(sourceCodes, assembliesReferenced, dllFilePath);
             }  
              
             // intialize methods

@@ -55,11 +55,8 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "01fe93bff7094a5e8884f25ec2720a15");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "17.2.0.0");
 
-                var references1 = "System.Windows.Forms.dll";
-                var references2 = "Microsoft.CSharp.dll";
-                var references3 = "System.dll";
 
-                var assembliesReferenced = new string[] { references1, references2, references3 };
+                var assembliesReferenced = new string[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old DLL is deleted before compiling, so a failed compile leaves no DLL and
                 // the next load rebuilds from the template.

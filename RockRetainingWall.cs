@@ -58,10 +58,7 @@ namespace Subassembly
 				sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
 
 				//Use those WINDOWS assemblies
-				string dll1 = "System.Windows.Forms.dll";
-				string dll2 = "Microsoft.CSharp.dll";
-				string dll3 = "System.dll";
-				string[] assembliesReferenced = new string[]{dll1, dll2, dll3};
+				string[] assembliesReferenced = new string[]{"System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll"};
 				// Deleting first means a failed compile leaves no stale library to load.
 				if (File.Exists(proxyDllFile))
 					File.Delete(proxyDllFile);

@@ -71,10 +71,7 @@ namespace Subassembly
               //Therefore, different method parameter list would cause failure  
               proxyCodeString = proxyCodeString.Replace(@"%Version_Proxy%", "12.0.1055.0");
 
-              string referencedDll0 = @"System.Windows.Forms.dll";
-              string referencedDll1 = @"Microsoft.CSharp.dll";
-              string referencedDll2 = @"System.dll";
-              string[] assembliesReferenced = {referencedDll0, referencedDll1, referencedDll2};
+              string[] assembliesReferenced = {"System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll"};
 
               // The old dll is deleted first so a failed compile cannot leave a stale library to
               // be loaded.

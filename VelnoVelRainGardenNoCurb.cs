@@ -65,10 +65,7 @@ namespace Subassembly
                                 var sourceCodes = sourceCodesTemplate.Replace("%SubassemblyClassName_Proxy%", "VelnoVelRainGardenNoCurb");
                                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "fc593879c62a4df5b9a67ca8272bfab0");
                                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
-                                var codeAssemblyPathOne = "System.Windows.Forms.dll";
-                                var codeAssemblyPathTwo = "Microsoft.CSharp.dll";
-                                var codeAssemblyPathThree = "System.dll";
-                                var assembliesReferenced = new[] { codeAssemblyPathOne, codeAssemblyPathTwo, codeAssemblyPathThree };
+                                var assembliesReferenced = new[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
 
                                 // The old DLL is removed before compiling so the output path holds

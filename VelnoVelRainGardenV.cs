@@ -65,10 +65,7 @@ namespace Subassembly
                 sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "e9da9dacb3fa4f63a2258f9db9a1feb3");
                 sourceCodes = sourceCodes.Replace("%Version_Proxy%", "12.0.1055.0");
 
-                string ss1 = "System.Windows.Forms.dll";
-                string ss2 = "Microsoft.CSharp.dll";
-                string ss3 = "System.dll";
-                string[] assemblyReferenced = { ss1, ss2, ss3 };
+                string[] assemblyReferenced = { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
 
                 // The old library is removed before compiling so a stale copy cannot be loaded if
                 // the output path is reused.
