@@ -38,17 +38,17 @@ internal class DalnoTecCurbs
     static DalnoTecCurbs()
     {
       //
-      // 8:Get the directory of current assembly
+      // Get the directory of current assembly
       //
       string currentDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
       //
-      // 9:The file include the definition of DalnoTecCurbs
+      // The file include the definition of DalnoTecCurbs
       //
       string dllFile = System.IO.Path.Combine(currentDir, "38d1498e81934d62b304f4b04111c14c_Proxy.dll");
 
       //
-      // 10: The content of proxy class is generated via a template file, in because of the limitation of Civil3d's subassembly dependency. we have to copy the template file to other location due to subassembly target and bin folder can't be seen by each other.
+      // The content of proxy class is generated via a template file, in because of the limitation of Civil3d's subassembly dependency. we have to copy the template file to other location due to subassembly target and bin folder can't be seen by each other.
       //
       string proxyClassTemplateDir = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
       // The template is read from the host application's executable folder, not from this
@@ -56,7 +56,7 @@ internal class DalnoTecCurbs
       string proxyClassTemplatePath = System.IO.Path.Combine(proxyClassTemplateDir, "ProxyDllTemplate.tpl");
 
       //
-      // 11: Generate the dll file in case it is not existed or the subassembly is changed.
+      // Generate the dll file in case it is not existed or the subassembly is changed.
       //
       bool needToGenerate = false;
       // A missing library is always regenerated. If the template is also missing, ReadAllText
@@ -87,7 +87,7 @@ internal class DalnoTecCurbs
       if (needToGenerate)
       {
         //
-        // 12: Generate the dll file
+        // Generate the dll file
         //
         string proxyCodesTemplate = System.IO.File.ReadAllText(proxyClassTemplatePath);
 
@@ -111,7 +111,7 @@ internal class DalnoTecCurbs
       }
 
       //
-      // 13: initialize the function pointers.
+      // Initialize the function pointers.
       //
       InitializeMethods(dllFile);
     }
@@ -128,17 +128,17 @@ internal class DalnoTecCurbs
       try
       {
         //
-        // 14: Get the assembly
+        // Get the assembly
         //
         System.Reflection.Assembly subassemblyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
 
         //
-        // 15: Get the class
+        // Get the class
         //
         System.Type subassemblyType = subassemblyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.DalnoTecCurbs", true);
 
         //
-        // 16: Get the functions pointers
+        // Get the functions pointers
         //
         _DrawMethod = subassemblyType.GetMethod("Draw");
         _GetLogicalNamesMethod = subassemblyType.GetMethod("GetLogicalNames");
@@ -146,7 +146,7 @@ internal class DalnoTecCurbs
         _GetOutputParametersMethod = subassemblyType.GetMethod("GetOutputParameters");
 
         //
-        // 17: Create the object DalnoTecCurbs
+        // Create the object DalnoTecCurbs
         //
         _subassemblyProxy = System.Activator.CreateInstance(subassemblyType);
       }
@@ -165,7 +165,7 @@ internal class DalnoTecCurbs
     private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
     {
       //
-      // 19: Rebuild the parameters.
+      // Rebuild the parameters.
       //
       System.CodeDom.Compiler.CompilerParameters compilerParameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
       // The third constructor argument turns on debug information. This line makes the output a
@@ -173,7 +173,7 @@ internal class DalnoTecCurbs
       compilerParameters.GenerateExecutable = false;
 
       // 
-      // 20: Compile the source codes
+      // Compile the source codes
       //
       using (Microsoft.CSharp.CSharpCodeProvider csharpCodeProvider = new Microsoft.CSharp.CSharpCodeProvider())
       {
