@@ -106,8 +106,8 @@ namespace Subassembly
                                  string[] assembliesReferenced,
                                  string outputDLLPath)
         {
-            // The final argument asks the compiler to keep the output in memory as well as writing
-            // it to outputDLLPath.
+            // The final argument asks the compiler to include debug information in the output at
+            // outputDLLPath.
             CompilerParameters cp = new CompilerParameters(assembliesReferenced,
                                                        outputDLLPath, true);
             cp.GenerateExecutable = false;

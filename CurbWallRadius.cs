@@ -136,8 +136,8 @@ namespace Subassembly
         /// <exception cref="System.ApplicationException">Failed to compile assembly from source!</exception>
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The third argument asks the compiler to write the assembly to outputDLLPath rather
-            // than keep it only in memory.
+            // The third argument asks the compiler to include debug information in the assembly
+            // written to outputDLLPath.
             System.CodeDom.Compiler.CompilerParameters parameters = new System.CodeDom.Compiler.CompilerParameters(assembliesReferenced, outputDLLPath, true);
             parameters.GenerateExecutable = false;
 

@@ -44,9 +44,9 @@ namespace Subassembly
                 return; // If the template does not exist, we can't do anything on building a newer one.
             }
 
-            // Reaching here means the template exists: a missing DLL with no template leads to
-            // ReadAllText throwing, and that exception escapes the static constructor, so every
-            // later use of this class fails with TypeInitializationException.
+            // Reaching here with no template means the DLL is missing too: ReadAllText then
+            // throws, and that exception escapes the static constructor, so every later use of
+            // this class fails with TypeInitializationException.
             if (bNeedBuildDll)
             {
                 string codeTemplate = File.ReadAllText(templatePath);
@@ -95,7 +95,7 @@ namespace Subassembly
 
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // Passing true generates the assembly in memory as well as writing it to
+            // Passing true includes debug information in the assembly written to
             // outputDLLPath; the file is what InitializeMethods loads.
             CompilerParameters compileParams = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             compileParams.GenerateExecutable = false;

@@ -94,8 +94,8 @@ namespace Subassembly
 
 		private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
 		{
-			// The third argument keeps the compiled library on disk at outputDLLPath, which the
-			// loader and the next time check both need.
+			// The third argument asks for debug information; the library is written to
+			// outputDLLPath, which the loader and the next time check both need.
 			CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
 			cp.GenerateExecutable = false;
 

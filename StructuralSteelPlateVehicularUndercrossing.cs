@@ -112,8 +112,8 @@ namespace Subassembly
         /// </summary>
         private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
         {
-            // The third argument requests an in-memory result, but the output path still makes the
-            // compiler write the library to disk.
+            // The third argument requests debug information; the output path makes the compiler
+            // write the library to disk.
             CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
             cp.GenerateExecutable = false;
 

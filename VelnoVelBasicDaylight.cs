@@ -63,8 +63,8 @@ namespace Subassembly
             try
             {
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(dllFile);
-                // The type name must match the class name substituted into the template at line
-                // 39. Passing true makes a missing type throw into the catch below.
+                // The type name must match the class name substituted into the template above.
+                // Passing true makes a missing type throw into the catch below.
                 Type proxyType = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.VelnoVelBasicDaylight", true);
                 _DrawMethod = proxyType.GetMethod("Draw");
                 _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");

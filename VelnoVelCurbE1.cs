@@ -109,7 +109,7 @@ namespace Subassembly
       
       private static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
       {
-          // The true argument keeps the generated assembly in memory as well as writing it to
+          // The true argument includes debug information in the generated assembly written to
           // outputDLLPath.
           CompilerParameters cp = new CompilerParameters(assembliesReferenced, outputDLLPath, true);
           cp.GenerateExecutable = false;
